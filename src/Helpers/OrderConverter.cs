@@ -1,0 +1,598 @@
+using Newtonsoft.Json;
+using Brarovo.Front.Api.Data.Brd;
+using Brarovo.Front.Api.Data.Organization;
+using Brarovo.Front.Api.Data.Organization.Sections;
+using Brarovo.Front.Api.Data.Orders;
+using Brarovo.Front.Api.Data.Payments;
+using Brarovo.Front.Api.Data.Security;
+using Brarovo.Front.Api.MiriZo.Logger;
+using Brarovo.Front.Api.MiriZo.Models;
+using Brarovo.Front.Api.MiriZo.Properties;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
+using System.Linq;
+
+
+namespace Brarovo.Front.Api.MiriZo.Helpers
+{
+    public static class OrderConverter
+    {
+        private static readonly PluginLogger _logger = new PluginLogger(nameof(OrderConverter));
+        
+        /// <summary>
+        /// Read once, when the class is first used, so PluginContext must be ready before any call.
+        /// Without a host restaurant organizationId and crmId stay null.
+        /// </summary>
+        private static readonly string organizationId = PluginContext.Operations.GetHostRestaurant()?.DepartmentId.ToString();
+        private static readonly string crmId = PluginContext.Operations.GetHostRestaurant()?.CrmId.ToString();
+        private static readonly string terminalId = PluginContext.Operations.GetHostTerminalsGroup().Id.ToString();
+
+
+        public static Models.Order ConvertToOrder(IOrder a, IPointOfSale pos = null, bool include_order_id_and_org_id = false, Guid? child_order_id = null)
+        {
+            IClient customer = a.CustomerIds.Select(x=>PluginContext.Operations.GetClientById(x)).FirstOrDefault(); //for v9
+
+
+            // Matched by exact name from settings; later lines read payment_type.Id, so a payment
+            // type with that name must exist.
+            var payment_type = PluginContext.Operations.GetPaymentTypes().FirstOrDefault(y => y.Name == Settings.Default.payment_type);
+
+            // All money goes to kopecks through an int cast that truncates toward zero: 12.349
+            // becomes 1234. waiterDrasarenCode is the text between the first and second underscore of
+            // the waiter name, e.g. "Name_42_x" gives "42". createdAt is the open time with no
+            // offset. isBillPrinted is true only in Bill status. tableNumber uses First(), so the
+            // order must have a table.
+            Models.Order res = new Models.Order
+            {
+                orderId = include_order_id_and_org_id ? a.Id.ToString() : null,
+                organizationId = include_order_id_and_org_id ? organizationId : null,
+
+                childOrderId = child_order_id?.ToString(), //добавлено для того, чтобы свести вместе данные по сформированным, но неоплаченным дочерним заказам и оригиналу. 
+
+                orderParentId = PluginContext.Operations.TryGetOrderExternalDataByKey(a, "parent"),
+
+                orderNumber = a.Number.ToString(),
+                createdAt = a.OpenTime.ToString("yyyy-MM-ddTHH:mm:ss"),
+                waiterId = a.Waiter?.Id.ToString(),
+                waiterDrasarenCode = a.Waiter?.Name.Contains("_") == true ? a.Waiter.Name.Split('_')[1] : null,
+                tableId = a.Tables.FirstOrDefault()?.Id.ToString(),
+                tableNumber = a.Tables.First().Number,
+                status = a.Status.ToString(),
+                isBillPrinted = a.Status == OrderStatus.Bill,
+
+
+                items = GetOrderItems(a, a.Items, pos),
+                discounts = a.AppliedDiscounts.Select(x => new Models.Discount
+                {
+                    id = x.Discount.DiscountType.Name.ToString(),
+                    value = (int)-(x.DiscountSum * (decimal)100) // округление через конвертацию в инт наших копеек
+                }).ToList(),
+
+                appliedPayments = new List<AppliedPayment>(),
+                totalAmount = (int)(a.FullSum * (decimal)100),  // округление через конвертацию в инт наших копеек
+                discountTotalAmount = (int)(a.ResultSum * (decimal)100),  // округление через конвертацию в инт наших копеек
+                fiscalReceiptBeforePaymentAllowed = a.Tables.FirstOrDefault().RestaurantSection.FiscalChequeBeforePaymentEnabled,
+                isFiscalReceiptPrinted = a.IsFiscalizedBeforePayment ? true : false,
+            };
+
+            // A split-off order holds its parent's id under "parent". The parent is converted with
+            // orderId and organizationId filled in and without a point of sale.
+            string parent_id = PluginContext.Operations.TryGetOrderExternalDataByKey(a, "parent");
+            if (!string.IsNullOrEmpty(parent_id))
+            {
+                IOrder parent_order = PluginContext.Operations.GetOrderById(Guid.Parse(parent_id));
+                res.parentOrderData = ConvertToOrder(parent_order, null, true);
+            }
+            
+            // Only the first payment of the configured type is looked at, and it counts only when
+            // Approved. Its drasarenPurchaseId is read from JSON in CustomData, or in CardNumber when
+            // CustomData is null.
+            var applied_payment = a.Payments.FirstOrDefault(x => x.Type.Id == payment_type.Id);
+            if (applied_payment != null && applied_payment.Status == PaymentStatus.Approved)
+            {
+                string drasarenPurchaseId = null;
+                if (applied_payment.AdditionalData is CardPaymentItemAdditionalData cadp)
+                {
+                    string data = cadp.CustomData ?? cadp.CardNumber;
+
+                    if (data != null)
+                    {
+                        PaymentData parsed_payment_data = JsonConvert.DeserializeObject<PaymentData>(data);
+                        drasarenPurchaseId = parsed_payment_data?.drasarenPurchaseId;
+                    }
+                }
+
+                res.appliedPayments.Add(new AppliedPayment
+                {
+                    id = applied_payment.Id.ToString(),
+                    amount = (int)(applied_payment.Sum * (decimal)100),  // округление через конвертацию в инт наших копеек
+                    isDrasarenRestPayment= true,
+                    paidOrderId = a.Id.ToString(),
+                    drasarenPurchaseId = drasarenPurchaseId,
+                    paidItems = GetOrderItems(a, a.Items).Select(x => new PaidItem {discountPrice = x.discountPrice, discountTotalPrice = x.discountTotalPrice, id = x.id, quantity = x.quantity,  parentItemId = x.parentItemId}).ToList()
+                });
+            }
+
+            // Every other approved payment is reported as not Drasaren, keeping its prepay flag.
+            foreach (var payment in a.Payments.Where(x => x.Type.Id != payment_type.Id && x.Status == PaymentStatus.Approved))
+            {
+                res.appliedPayments.Add(new AppliedPayment
+                {
+                    id = payment.Id.ToString(),
+                    amount = (int)(payment.Sum * (decimal)100),  // округление через конвертацию в инт наших копеек
+                    isDrasarenRestPayment = false,
+                    paidOrderId = a.Id.ToString(),
+                    isPrepay = payment.IsPrepay
+                });
+            };
+
+            res.childOrders = new List<ChildOrder>();
+            // "data" holds a JSON array of child order Guids. With no such key childOrders stays
+            // an empty list.
+            string child_ids = PluginContext.Operations.TryGetOrderExternalDataByKey(a, "data");
+            if (child_ids != null)
+            {
+                foreach (Guid child_id in Newtonsoft.Json.JsonConvert.DeserializeObject<List<Guid>>(child_ids))
+                {
+                    IOrder child_order = PluginContext.Operations.GetOrderById(child_id);
+                    // ReferenceLoopHandling.Ignore keeps Json.NET from throwing on back references
+                    // between the order's objects.
+                    _logger.SignedInfo($"child_order:\r\n{JsonConvert.SerializeObject(child_order, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore })}", nameof(ConvertToOrder));
+
+                    // A deleted child adds nothing: no payment, items or totals.
+                    if (child_order.Status != OrderStatus.Deleted)
+                    {
+                        if (child_order.Payments.Any(x => x.Type.Id == payment_type.Id && x.Status == PaymentStatus.Approved))
+                        {
+                            var child_applied_payment = child_order.Payments.FirstOrDefault(x => x.Type.Id == payment_type.Id);
+                            string drasarenPurchaseId = null;
+                            if (child_applied_payment.AdditionalData is CardPaymentItemAdditionalData cadp)
+                            {
+                                string data = cadp.CustomData ?? cadp.CardNumber;
+
+                                if (data != null)
+                                {
+                                    PaymentData parsed_payment_data = JsonConvert.DeserializeObject<PaymentData>(data);
+                                    drasarenPurchaseId = parsed_payment_data?.drasarenPurchaseId;
+                                }
+                            }
+
+                            // A child's Drasaren payment reports the child's ResultSum as amount and
+                            // the id of the child's first payment of any type.
+                            res.appliedPayments.Add(new AppliedPayment
+                            {
+                                id = child_order.Payments.FirstOrDefault()?.Id.ToString(),
+                                amount = (int)(child_order.ResultSum * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                isDrasarenRestPayment = true,
+                                paidOrderId = child_order.Id.ToString(),
+                                drasarenPurchaseId = drasarenPurchaseId,
+                                paidItems = GetOrderItems(child_order, child_order.Items).Select(x => new PaidItem { discountPrice = x.discountPrice, discountTotalPrice = x.discountTotalPrice, id = x.id, quantity = x.quantity, parentItemId = x.parentItemId }).ToList()
+                            });
+                        }
+
+                        // Child items and sums are merged into this order, so items and both
+                        // totals cover the original and every live child.
+                        res.items.AddRange(GetOrderItems(child_order, child_order.Items, pos));
+                        res.totalAmount = res.totalAmount + (int)(child_order.FullSum * (decimal)100);  // округление через конвертацию в инт наших копеек
+                        res.discountTotalAmount = res.discountTotalAmount + (int)(child_order.ResultSum * (decimal)100);  // округление через конвертацию в инт наших копеек
+
+                        // unPaid is ResultSum minus ProcessedPaymentsSum in kopecks, e.g. 500.00
+                        // with 200.00 processed gives 30000.
+                        res.childOrders.Add(new ChildOrder
+                        {
+                            orderId = child_order.Id,
+                            orderNumber = child_order.Number.ToString(),
+                            status = child_order.Status.ToString(),
+                            fiscalReceiptBeforePaymentAllowed = child_order.Tables.FirstOrDefault().RestaurantSection.FiscalChequeBeforePaymentEnabled,
+                            isFiscalReceiptPrinted = child_order.IsFiscalizedBeforePayment,
+                            totalAmount = (int)(child_order.FullSum * (decimal)100),  // округление через конвертацию в инт наших копеек
+                            discountTotalAmount = (int)(child_order.ResultSum * (decimal)100),  // округление через конвертацию в инт наших копеек
+                            unPaid = (int)((child_order.ResultSum - child_order.ProcessedPaymentsSum) * (decimal)100),
+                        }); ;
+                    }
+                }
+            }
+
+            return res;
+        }
+
+        /// <summary>
+        /// Delivery is checked first, so a delivery order is never reported as a banquet.
+        /// </summary>
+        static string GetOrderType(IOrder a) {
+            if (a is IDeliveryOrder)
+            {
+                return "delivery";
+            }
+            if (a.IsBanquetOrder)
+            {
+                return "banquet";
+            }
+            return "table-order";
+        }
+
+
+        /// <summary>
+        /// First climbs the "parent" chain of external data to the order that has no parent, then
+        /// follows item id links stored there under the item id as key. Returns the last id
+        /// reached, or null when the item has no link.
+        /// </summary>
+        static string GetOrderItemParentId(IOrder order, string id)
+        {
+            string parent_id = PluginContext.Operations.TryGetOrderExternalDataByKey(order, "parent");
+
+            if (string.IsNullOrEmpty(parent_id))
+            {
+                string code_item_id = PluginContext.Operations.TryGetOrderExternalDataByKey(order, id);
+
+                if (string.IsNullOrEmpty(code_item_id))
+                {
+                    return null;
+                }
+                else
+                {
+                    // Links are followed transitively: if A maps to B and B to C, C is returned; B
+                    // is returned when B has no entry of its own.
+                    return GetOrderItemParentId(order, code_item_id) ?? code_item_id;
+                }
+            }
+            // The lookup always ends in the topmost order, so item ids of a split-off order must
+            // be keys there.
+            return GetOrderItemParentId(PluginContext.Operations.GetOrderById(Guid.Parse(parent_id)), id);
+        }
+
+        //так как в нашем заказе состав в идеале виден только ответственному, когда гости расчитываются то мы везде передаем общий состав заказа,вменяемых параметров для различия нет
+        public static List<Item> GetOrderItems(IOrder order, IReadOnlyList<IOrderRootItem> items, IPointOfSale pos = null)
+        {
+            // Deleted items are skipped. Items that are neither product nor compound are only
+            // logged and left out.
+            List<Item> i = new List<Item>();
+            
+            foreach (var item in items)
+            {
+                if (!item.Deleted) {
+                    // тут мы пишем все необходимые параметры свойств на примере количества
+
+                    if (item is IOrderProductItem)
+                    {
+                        var w = (item as IOrderProductItem);
+                        i.Add(new Item
+                        {
+                            id = w.Id.ToString(),
+                            parentItemId = GetOrderItemParentId(order, item.Id.ToString()),
+                            idInMenu = w.Product.Id.ToString(),
+                            name = w.Product.Name,
+                            totalPrice = (int)(w.Cost * (decimal)100),  // округление через конвертацию в инт наших копеек
+                            quantity = w.Amount,
+                            description = w.Product.Description,
+                            price = (int)(w.Price * (decimal)100),  // округление через конвертацию в инт наших копеек
+                            discountPrice = (int)((w.ResultSum / w.Amount) * (decimal)100),  // округление через конвертацию в инт наших копеек
+                            discountTotalPrice = (int)(w.ResultSum * (decimal)100),  // округление через конвертацию в инт наших копеек
+                            discounts = GetItemDiscounts(order, w),
+                            ingredients = new List<Item>()
+                        });
+
+
+                        foreach (var mdf in (item as IOrderProductItem).AssignedModifiers)
+                        {
+                            i.Last().ingredients.Add(new Item
+                            {
+                                id = mdf.Id.ToString(),
+                                idInMenu = mdf.Product.Id.ToString(),
+                                name = mdf.Product.Name,
+                                totalPrice = (int)(mdf.Cost * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                quantity = mdf.Amount,
+                                description = mdf.Product.Description,
+                                price = (int)(mdf.Price * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                discountPrice = (int)((mdf.ResultSum / mdf.Amount) * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                discountTotalPrice = (int)(mdf.ResultSum * (decimal)100)  // округление через конвертацию в инт наших копеек
+                            });
+
+                            // Each modifier's sums are folded into its dish, so a dish's totals
+                            // always include its modifiers while the modifier is still listed
+                            // under ingredients.
+                            i.Last().totalPrice += i.Last().ingredients.Last().totalPrice;
+                            i.Last().discountPrice += i.Last().ingredients.Last().discountPrice;
+                            i.Last().discountTotalPrice += i.Last().ingredients.Last().discountTotalPrice;
+
+                        }
+
+                        // The dish price is rebuilt from a total that now includes its modifiers,
+                        // and the cast truncates. Example: 2 portions costing 300.00 with a 25.00
+                        // modifier give totalPrice 32500 and price 16250 kopecks.
+                        i.Last().price = (int)(i.Last().totalPrice / (decimal)(i.Last().quantity));
+                        continue;
+                    }
+
+
+                    if (item is IOrderCompoundItem)
+                    {
+                        var x = ( item as IOrderCompoundItem );
+                        if (x.PrimaryComponent != null)
+                        {
+                            // For compound components the parent item id comes from the dish
+                            // comment text, not from order external data, and both components
+                            // carry the whole dish Amount.
+                            i.Add(new Item
+                            {
+                                id = x.PrimaryComponent.Id.ToString(),
+                                parentItemId = x.Comment?.Comment,
+                                idInMenu = x.PrimaryComponent.Product.Id.ToString(),
+                                name = x.PrimaryComponent.Product.Name,
+                                totalPrice = (int)(x.PrimaryComponent.Cost * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                quantity = x.Amount,
+                                description = x.PrimaryComponent.Product.Description,
+                                price = (int)(x.PrimaryComponent.Price * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                discountPrice = (int)((x.PrimaryComponent.ResultSum / x.Amount) * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                discountTotalPrice = (int)(x.PrimaryComponent.ResultSum * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                discounts = GetItemDiscounts(order, x.PrimaryComponent),
+                                ingredients = new List<Item>()
+                            });
+                            // The primary's price is rebuilt only when it has its own modifiers;
+                            // otherwise it keeps the component price unless it is also the last
+                            // entry.
+                            if (x.PrimaryComponent.Modifiers.Count > 0)
+                            {
+                                foreach (var mdf in x.PrimaryComponent.Modifiers)
+                                {
+                                    i.Last().ingredients.Add(new Item
+                                    {
+                                        id = mdf.Id.ToString(),
+                                        idInMenu = mdf.Product.Id.ToString(),
+                                        name = mdf.Product.Name,
+                                        totalPrice = (int)(mdf.Cost * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                        quantity = mdf.Amount,
+                                        description = mdf.Product.Description,
+                                        price = (int)(mdf.Price * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                        discountPrice = (int)((mdf.ResultSum / mdf.Amount) * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                        discountTotalPrice = (int)(mdf.ResultSum * (decimal)100)  // округление через конвертацию в инт наших копеек
+                                });
+
+                                    i.Last().totalPrice += i.Last().ingredients.Last().totalPrice;
+                                    i.Last().discountPrice += i.Last().ingredients.Last().discountPrice;
+                                    i.Last().discountTotalPrice += i.Last().ingredients.Last().discountTotalPrice;
+
+                                }
+                                i.Last().price = (int)(i.Last().totalPrice / (decimal)(i.Last().quantity));
+                            }
+                        }
+
+                        if (x.SecondaryComponent != null)
+                        {
+                            i.Add(new Item
+                            {
+                                id = x.SecondaryComponent.Id.ToString(),
+                                idInMenu = x.SecondaryComponent.Product.Id.ToString(),
+                                parentItemId = x.Comment?.Comment,
+                                name = x.SecondaryComponent.Product.Name,
+                                totalPrice = (int)(x.SecondaryComponent.Cost * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                quantity = x.Amount,
+                                description = x.SecondaryComponent.Product.Description,
+                                price = (int)(x.SecondaryComponent.Price * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                discountPrice = (int)((x.SecondaryComponent.ResultSum / x.Amount) * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                discountTotalPrice = (int)(x.SecondaryComponent.ResultSum * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                discounts = GetItemDiscounts(order, x.SecondaryComponent),
+                                ingredients = new List<Item>()
+                            });
+                            if (x.SecondaryComponent.Modifiers.Count > 0)
+                            {
+                                foreach (var mdf in x.SecondaryComponent.Modifiers)
+                                {
+                                    i.Last().ingredients.Add(new Item
+                                    {
+                                        id = mdf.Id.ToString(),
+                                        idInMenu = mdf.Product.Id.ToString(),
+                                        name = mdf.Product.Name,
+                                        totalPrice = (int)(mdf.Cost * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                        quantity = mdf.Amount,
+                                        description = mdf.Product.Description,
+                                        price = (int)(mdf.Price * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                        discountPrice = (int)((mdf.ResultSum / mdf.Amount) * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                        discountTotalPrice = (int)(mdf.ResultSum * (decimal)100)  // округление через конвертацию в инт наших копеек
+                                });
+
+                                    i.Last().totalPrice += i.Last().ingredients.Last().totalPrice;
+                                    i.Last().discountPrice += i.Last().ingredients.Last().discountPrice;
+                                    i.Last().discountTotalPrice += i.Last().ingredients.Last().discountTotalPrice;
+                                }
+                            }
+                        }
+
+                        // Common modifiers of a compound dish go to the last entry added: the
+                        // secondary component when there is one, otherwise the primary.
+                        foreach (var mdf in x.CommonModifiers)
+                        {
+                            i.Last().ingredients.Add(new Item
+                            {
+                                id = mdf.Id.ToString(),
+                                idInMenu = mdf.Product.Id.ToString(),
+                                name = mdf.Product.Name,
+                                totalPrice = (int)(mdf.Cost * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                quantity = mdf.Amount,
+                                description = mdf.Product.Description,
+                                price = (int)(mdf.Price * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                discountPrice = (int)((mdf.ResultSum / mdf.Amount) * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                discountTotalPrice = (int)(mdf.ResultSum * (decimal)100)  // округление через конвертацию в инт наших копеек
+                            });
+
+                            i.Last().totalPrice += i.Last().ingredients.Last().totalPrice;
+                            i.Last().discountPrice += i.Last().ingredients.Last().discountPrice;
+                            i.Last().discountTotalPrice += i.Last().ingredients.Last().discountTotalPrice;
+                        }
+
+                        // Rebuilds the price of that last entry from its total including all
+                        // modifiers folded into it.
+                        i.Last().price = (int)(i.Last().totalPrice / (decimal)i.Last().quantity);
+
+                        continue;
+                    }
+
+                    _logger.SignedInfo($"{item.Id} {item.GetType().FullName.ToString()}", nameof(GetOrderItems));
+                }
+            }
+
+            // orderId is stamped with the order passed in, so items of a child merged into a
+            // parent keep the child's id.
+            foreach (Item itm in i) {
+                itm.orderId = order.Id;
+            }
+
+            return i;
+        }
+
+        /// <summary>
+        /// Returns null, not an empty list, when the component has no discount. In this overload
+        /// values are positive and per-item entries carry no id.
+        /// </summary>
+        private static List<Discount> GetItemDiscounts(IOrder order, IOrderCompoundItemComponent item)
+        {
+            if (item.ResultSum == item.Cost)
+            {
+                return null;
+            }
+            // тут мы пишем скидки к позиции попадающие непосредственно на позицию как раньше
+            var res = new List<Discount>();
+
+            // Whole discount of this item in kopecks; each entry below is subtracted from it and
+            // what remains goes onto the last entry.
+            int discont_summ = (int)((item.Cost - item.ResultSum) * (decimal)100);
+
+            foreach (var discount in order.AppliedDiscounts.Where(   x => x.DiscountSumByOrderItemId != null))
+            {
+                if (discount.DiscountSumByOrderItemId.ContainsKey(item.Id))
+                {
+                    res.Add(new Discount
+                    {
+                        value = (int)(discount.DiscountSumByOrderItemId[item.Id] * 100)
+                    });
+                    discont_summ -= (int)(discount.DiscountSumByOrderItemId[item.Id] * 100);
+                }
+            }
+
+
+
+            // Order-wide discounts have no per-item split. Each is spread by the item's share of
+            // FullSum and then divided by the number of such discounts. Example: FullSum 1000.00,
+            // Cost 250.00 and a single 100.00 discount give 2500 kopecks.
+            var skideli2 = order.AppliedDiscounts.Where(x => x.DiscountSumByOrderItemId == null).ToList();
+
+            foreach (var discount in skideli2)
+            {
+                res.Add(new Discount
+                {
+                    id = discount.Discount.DiscountType.Name,
+                    value = (int)(discount.DiscountSum * item.Cost / order.FullSum / skideli2.Count() * 100)
+                });
+
+                discont_summ -= res.Last().value;
+            }
+
+            if (discont_summ != 0)
+            {
+                res.Last().value += discont_summ;
+            }
+            return res;
+        }
+
+        /// <summary>
+        /// Same split as the component overload, but every entry is negative and named after its
+        /// discount type. Returns null when ResultSum equals Cost.
+        /// </summary>
+        private static List<Discount> GetItemDiscounts(IOrder order, IOrderProductItem item)
+        {
+            if (item.ResultSum == item.Cost)
+            {
+                return null;
+            }
+            // тут мы пишем скидки к позиции попадающие непосредственно на позицию как раньше
+            var res = new List<Discount>();
+
+            int discont_summ = (int)((item.Cost - item.ResultSum) * (decimal)100);
+
+            foreach (var discount in order.AppliedDiscounts.Where(x => x.DiscountSumByOrderItemId != null))
+            {
+                if (discount.DiscountSumByOrderItemId.ContainsKey(item.Id))
+                {
+                    res.Add(new Discount
+                    {
+                        id = discount.Discount.DiscountType.Name,
+                        value = -(int)(discount.DiscountSumByOrderItemId[item.Id] * 100) // округление через конвертацию в инт наших копеек
+                    });
+                    discont_summ -= (int)(discount.DiscountSumByOrderItemId[item.Id] * 100);
+                }
+            }
+
+            var skideli = order.AppliedDiscounts.Where(x => x.DiscountSumByOrderItemId == null).ToList();
+
+            foreach (var discount in skideli)
+            {
+                res.Add(new Discount
+                {
+                    id = discount.Discount.DiscountType.Name,
+                    value = -(int)(discount.DiscountSum * item.Cost / order.FullSum / skideli.Count() * 100) // округление через конвертацию в инт наших копеек
+                }); ;
+
+                discont_summ -= res.Last().value;
+            }
+
+            // Whatever is left in discont_summ after the loops is added to the last entry.
+            if (discont_summ != 0)
+            {
+                res.Last().value += discont_summ;
+            }
+            return res;
+        }
+
+        /// <summary>
+        /// Builds the order in one edit session; nothing reaches the till until SubmitChanges.
+        /// Every dish goes to the last guest added, and with an empty guest list the guest is null.
+        /// Any exception is logged and null is returned.
+        /// </summary>
+        public static IOrder CreateOrder(List<CreateItem> items, List<string> guests, List<ITable> tables = null, IUser waiter = null)
+        {
+            try
+            {
+                _logger.SignedInfo($"Items: {JsonConvert.SerializeObject(items)}\r\nGuests:\r\n{JsonConvert.SerializeObject(guests)}", nameof(CreateOrder));
+
+                var session = PluginContext.Operations.CreateEditSession();
+
+                var newOrder = session.CreateOrder(tables);
+                
+
+                var newGuest = null as Editors.Stubs.INewOrderGuestItemStub;
+                
+                foreach (var guest in guests)
+                {
+                    // A null guest name becomes "guest".
+                    newGuest = session.AddOrderGuest(guest ?? "guest", newOrder);
+                }
+
+                foreach (var item in items)
+                {
+                    _logger.SignedInfo($"Addint item {JsonConvert.SerializeObject(item)}", nameof(CreateOrder));
+
+                    var product = PluginContext.Operations.GetProductById(item.product_id);
+
+                    var order_item = session.AddOrderProductItem(item.amount, product, newOrder, newGuest);
+
+                    foreach (var modifier in item.modifiers)
+                    {
+                        var modifier_product = PluginContext.Operations.GetProductById(modifier.product_id);
+                        // Modifier amounts are truncated to whole numbers, e.g. 1.5 becomes 1.
+                        session.AddOrderModifierItem((int)modifier.amount, modifier_product, null, newOrder, order_item);
+                    }
+                }
+
+                // Submits under the waiter's credentials and returns the new order as stored after
+                // the submit.
+                return PluginContext.Operations.SubmitChanges(session, CredentialsHelper.GetCredentials(waiter)).Get(newOrder);
+            }
+            catch(Exception ex)
+            {
+                _logger.SignedError("Error", ex, nameof(CreateOrder));
+                return null;
+            }
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+
+namespace Brarovo.Front.Api.MiriZo
+{
+    /// <summary>
+    /// Register details; lives in PaymentResponse.cs despite its name.
+    /// </summary>
+    public class RegisterInfo
+    {
+        public string restaurant_uuid { get; set; }
+        public int shift_id { get; set; }
+        public string type { get; set; }
+        public Guid Guid_owner { get; set; }
+        public int number_teams { get; set; }
+    }
+}

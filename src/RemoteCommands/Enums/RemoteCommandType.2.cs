@@ -1,0 +1,7 @@
+namespace Brarovo.Front.Api.MiriZo.RemoteCommands.Enums
+{
+    enum RemoteCommandType
+    {
+        GetLog,
+    }
+}

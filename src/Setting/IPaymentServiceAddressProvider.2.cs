@@ -1,0 +1,10 @@
+namespace Brarovo.Front.Api.MiriZo.Setting
+{
+    public interface IPaymentServiceAddressProvider
+    {
+        /// <summary>
+        /// Address of the payment service server.
+        /// </summary>
+        string Server { get; }
+    }
+}
