@@ -11,3 +11,4 @@ using System.Runtime.CompilerServices;
 [assembly: AssemblyCulture("")]
 [assembly: AssemblyVersion("1.0.0.0")]
 [assembly: AssemblyFileVersion("1.0.26.48711")]
+[assembly: InternalsVisibleTo("Brarovo.Front.Api.MiriZo.Tests")]

@@ -1,4 +1,3 @@
-using Brarovo.Front.Api.Data.View;
 using System;
 using System.Collections.Generic;
 

@@ -16,6 +16,7 @@ using Brarovo.Front.Api.MiriZo.Extensions;
 using Brarovo.Front.Api.MiriZo.Http.Signature;
 using Brarovo.Front.Api.MiriZo.Json;
 using Brarovo.Front.Api.MiriZo.Logger;
+using Brarovo.Front.Api.MiriZo.LogSender;
 using Brarovo.Front.Api.MiriZo.Orders;
 using Brarovo.Front.Api.MiriZo.OrganizationActivation;
 using Brarovo.Front.Api.MiriZo.OrganizationActivation.Enum;
@@ -373,6 +374,7 @@ namespace Brarovo.Front.Api.MiriZo
             settingsManager = new SettingsManager(moduleId, serviceName, Array.Empty<string>());
             settingsManager.Init();
             subscriptions.Push(settingsManager);
+            LogSenderProvider.Init(settingsManager);
 
             orderChangeNotificationManager = new OrderChangeNotificationManager();
             orderChangeNotificationManager.Init();
@@ -380,6 +382,9 @@ namespace Brarovo.Front.Api.MiriZo
 
             troubleManager = new TroubleManager(settingsManager);
             subscriptions.Push(troubleManager);
+
+            remoteCommandManager = new RemoteCommandManager(settingsManager);
+            subscriptions.Push(remoteCommandManager);
 
             ordersSessionsManager = new OrdersSessionsManager();
             subscriptions.Push(ordersSessionsManager);

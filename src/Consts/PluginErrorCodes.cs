@@ -5,7 +5,7 @@ namespace Brarovo.Front.Api.MiriZo.Consts
     /// so search by value when tracing a code. Renaming a constant does not change the code, but
     /// editing a value does.
     /// </summary>
-    public static class PluginErrorCodes
+    public static partial class PluginErrorCodes
     {
         public const string ERR_CRM_NOT_FOUND = "ERR_CRM_NOT_FOUND";
         public const string ERR_TG_NOT_FOUND = "ERR_TG_NOT_FOUND";

@@ -5,6 +5,7 @@ using Brarovo.Front.Api.Data.Organization.Sections;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Data.Security;
+using Brarovo.Front.Api.MiriZo.Extensions;
 using Brarovo.Front.Api.MiriZo.Logger;
 using Brarovo.Front.Api.MiriZo.Models;
 using Brarovo.Front.Api.MiriZo.Properties;

@@ -12,10 +12,8 @@ using Brarovo.Front.Api.MiriZo.Helpers;
 using Brarovo.Front.Api.MiriZo.Logger;
 using Brarovo.Front.Api.MiriZo.Models;
 using Brarovo.Front.Api.MiriZo.Models.ReqResp;
-using Brarovo.Front.Api.MiriZo.Models.ReqResp.From.Operations;
 using Brarovo.Front.Api.MiriZo.Orders;
 using Brarovo.Front.Api.MiriZo.Setting;
-using Brarovo.Front.Api.MiriZo.Tips;
 using Brarovo.Front.Api.MiriZo.Troubles;
 using Brarovo.Front.Api.MiriZo.Extensions;
 

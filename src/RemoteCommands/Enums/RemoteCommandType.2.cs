@@ -1,7 +1,0 @@
-namespace Brarovo.Front.Api.MiriZo.RemoteCommands.Enums
-{
-    enum RemoteCommandType
-    {
-        GetLog,
-    }
-}
