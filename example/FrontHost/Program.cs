@@ -10,12 +10,10 @@ namespace FrontHost
 {
     internal static class Program
     {
-        private static void Main(string[] args)
+        private static void Main()
         {
-            // By default the plug-in's own build output: bin/Debug/net48 -> example/FrontHost -> src/bin/Debug/net48.
-            var path = args.Length > 0
-                ? args[0]
-                : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../src/bin/Debug/net48/Brarovo.Front.Api.MiriZo.dll");
+            // The plug-in's own build output: bin/Debug/net48 -> example/FrontHost -> src/bin/Debug/net48.
+            var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../src/bin/Debug/net48/Brarovo.Front.Api.MiriZo.dll");
             var assembly = Assembly.LoadFrom(Path.GetFullPath(path));
             var pluginType = assembly.GetExportedTypes()
                 .Single(t => t.IsClass && !t.IsAbstract && typeof(IFrontPlugin).IsAssignableFrom(t));
