@@ -534,13 +534,13 @@ namespace Brarovo.Front.Api.MiriZo.Helpers
                     value = -(int)(discount.DiscountSum * item.Cost / order.FullSum / skideli.Count() * 100) // округление через конвертацию в инт наших копеек
                 }); ;
 
-                discont_summ -= res.Last().value;
+                discont_summ += res.Last().value;
             }
 
-            // Whatever is left in discont_summ after the loops is added to the last entry.
+            // Whatever is left in discont_summ after the loops is taken off the last entry.
             if (discont_summ != 0)
             {
-                res.Last().value += discont_summ;
+                res.Last().value -= discont_summ;
             }
             return res;
         }
