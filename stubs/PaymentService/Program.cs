@@ -60,6 +60,7 @@ app.MapPost("/api/log/plugin/files", (HttpRequest request) => Print(request, "{}
 app.MapPost("/api/log/plugin/text", (HttpRequest request) => Print(request, "{}"));
 app.MapPost("/api/trouble/plugin", (HttpRequest request) => Print(request, "{}"));
 app.MapPost("/api/session/plugin/report", (HttpRequest request) => Print(request, "{}"));
+app.MapPost("/api/order/plugin/changed", (HttpRequest request) => Print(request, "{}"));
 app.MapGet("/api/command/plugin", (HttpRequest request) => Print(request, "{\"commands\":[]}"));
 app.MapPost("/api/command/plugin/result/{id}", (HttpRequest request) => Print(request, "{}"));
 // No licence here: every activation request is refused with an empty list.
