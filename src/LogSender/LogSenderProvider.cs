@@ -40,7 +40,7 @@ namespace Brarovo.Front.Api.MiriZo.LogSender
         public static async Task SendLogFilesByRequest(WebSocketRequest request)
         {
             var data = request.data?.ToObject<GetLogFilesFromPluginRequestData>() ?? new GetLogFilesFromPluginRequestData();
-            ThrowOnFailure(await SendLogFiles(data, request.id, request.crmId));
+            ThrowOnFailure(await SendLogFiles(data, request.id, PluginContext.Operations.GetHostRestaurant()?.CrmId.ToString()));
         }
 
         public static async Task SendLogTextByRequest(WebSocketRequest request)
