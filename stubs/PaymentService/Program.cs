@@ -55,7 +55,11 @@ app.Map("/ws", async (HttpContext context) =>
 });
 
 // The HTTP routes the plug-in calls: print what they get, answer 200.
-app.MapPost("/api/operation/plugin/callback", (HttpRequest request) => Print(request, "{}"));
+app.MapPost("/api/operation/plugin/callback", (HttpRequest request) =>
+{
+    Console.WriteLine($"auth {request.Headers.Authorization}");
+    return Print(request, "{}");
+});
 app.MapPost("/api/log/plugin/files", (HttpRequest request) => Print(request, "{}"));
 app.MapPost("/api/log/plugin/text", (HttpRequest request) => Print(request, "{}"));
 app.MapPost("/api/trouble/plugin", (HttpRequest request) => Print(request, "{}"));
