@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Brarovo.Front.Api.InMemory;
@@ -25,7 +24,7 @@ namespace Brarovo.Front.Api.MiriZo.Tests
         [InlineData(403, "", "Не удалось получить статус с сервера. Текущий статус активации: Не активирована")]
         public void MenuButtonAsksTheServiceAndShowsTheRefusal(int status, string body, string popup)
         {
-            var port = FreePort();
+            var port = PluginServices.FreePort();
             using var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();
@@ -80,15 +79,6 @@ namespace Brarovo.Front.Api.MiriZo.Tests
             Assert.Throws<InvalidOperationException>(() => PluginContext.Operations.CallExternalOperation<string, string>(
                 MiriZo.moduleId, ServiceName, "GetActivationStatus", null, plugin.Host.HostTerminal));
             Assert.Throws<KeyNotFoundException>(() => plugin.Host.PressPluginsMenuButton(Button));
-        }
-
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
     }
 }

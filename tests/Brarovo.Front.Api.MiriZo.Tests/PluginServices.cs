@@ -1,4 +1,6 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
 using Brarovo.Front.Api.InMemory;
 using Brarovo.Front.Api.MiriZo.Helpers;
 using Brarovo.Front.Api.MiriZo.Models.ReqResp;
@@ -50,6 +52,16 @@ namespace Brarovo.Front.Api.MiriZo.Tests
             var request = new WebSocketRequest { id = Guid.NewGuid(), pluginMethod = method, data = data == null ? null : JObject.FromObject(data) };
             var result = CommandHandlerFactory.GetHandler(request).Handle(request).GetAwaiter().GetResult();
             return JObject.Parse(JsonConvert.SerializeObject(result));
+        }
+
+        /// <summary>A port on 127.0.0.1 that nothing listens on now.</summary>
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public void Dispose()

@@ -5,7 +5,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -30,10 +29,7 @@ namespace Brarovo.Front.Api.MiriZo.Tests
 
         public ServiceReportsTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            port = PluginServices.FreePort();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();
             Task.Run(Serve);

@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading.Tasks;
@@ -28,7 +27,7 @@ namespace Brarovo.Front.Api.MiriZo.Tests
 
         public WebSocketTests()
         {
-            var port = FreePort();
+            var port = PluginServices.FreePort();
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "MiriZo.sln")))
                 root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
@@ -123,15 +122,6 @@ namespace Brarovo.Front.Api.MiriZo.Tests
             service.Kill();
             service.WaitForExit(5000);
             service.Dispose();
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         private void Send(string line) => service.StandardInput.WriteLine(line);
