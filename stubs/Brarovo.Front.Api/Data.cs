@@ -62,8 +62,6 @@ namespace Brarovo.Front.Api.Data.Brd
 {
     public interface IClient
     {
-        Guid Id { get; }
-        string Name { get; }
     }
 }
 
@@ -96,7 +94,6 @@ namespace Brarovo.Front.Api.Data.Organization
 
     public interface IPointOfSale
     {
-        Guid Id { get; }
         string Name { get; }
     }
 
@@ -106,7 +103,6 @@ namespace Brarovo.Front.Api.Data.Organization
 
     public interface ICafeSession
     {
-        Guid Id { get; }
         int Number { get; }
         DateTime OpenTime { get; }
         DateTime? CloseTime { get; }
@@ -117,7 +113,6 @@ namespace Brarovo.Front.Api.Data.Organization.Sections
 {
     public interface IRestaurantSection
     {
-        Guid Id { get; }
         string Name { get; }
         bool FiscalChequeBeforePaymentEnabled { get; }
         IReadOnlyList<ITable> Tables { get; }
@@ -170,12 +165,10 @@ namespace Brarovo.Front.Api.Data.Orders
 
     public interface IProductGroup
     {
-        Guid Id { get; }
     }
 
     public interface IReserve
     {
-        Guid Id { get; }
         TimeSpan Duration { get; }
     }
 
