@@ -8,7 +8,6 @@ using Brarovo.Front.Api.Extensions;
 using Brarovo.Front.Api.InMemory;
 using Brarovo.Front.Api.MiriZo.Helpers;
 using PaymentData = Brarovo.Front.Api.MiriZo.Models.PaymentData;
-using Brarovo.Front.Api.MiriZo.Models.ReqResp;
 using Brarovo.Front.Api.MiriZo.Properties;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -65,7 +64,7 @@ namespace Brarovo.Front.Api.MiriZo.Tests
         {
             var requestId = Guid.NewGuid();
 
-            Assert.True((bool)Send(requestId, "payOrder", new { orderId = order.Id, amount = 30000, drasarenPurchaseId = "p-1" })["success"]);
+            Assert.True((bool)plugin.Run("payOrder", new { orderId = order.Id, amount = 30000, drasarenPurchaseId = "p-1" }, requestId)["success"]);
 
             var payment = order.PaymentList.Single();
             Assert.Equal((Settings.Default.payment_type, 300m), (payment.Type.Name, payment.Sum));
@@ -204,12 +203,6 @@ namespace Brarovo.Front.Api.MiriZo.Tests
             var result = plugin.Run("lockOrder", data);
             Assert.True(Eventually(() => plugin.OrdersSessionsManager.GetOrderSession(order.Id) != null));
             return result;
-        }
-
-        private JObject Send(Guid requestId, string method, object data)
-        {
-            var request = new WebSocketRequest { id = requestId, pluginMethod = method, data = JObject.FromObject(data) };
-            return JObject.Parse(JsonConvert.SerializeObject(plugin.CommandHandlerFactory.GetHandler(request).Handle(request).GetAwaiter().GetResult()));
         }
 
         private void ChangeComment() =>

@@ -47,9 +47,9 @@ namespace Brarovo.Front.Api.MiriZo.Tests
         }
 
         /// <summary>Runs one command through the handler the factory gives and answers its result as the JSON the service gets.</summary>
-        public JObject Run(string method, object data = null)
+        public JObject Run(string method, object data = null, Guid? requestId = null)
         {
-            var request = new WebSocketRequest { id = Guid.NewGuid(), pluginMethod = method, data = data == null ? null : JObject.FromObject(data) };
+            var request = new WebSocketRequest { id = requestId ?? Guid.NewGuid(), pluginMethod = method, data = data == null ? null : JObject.FromObject(data) };
             var result = CommandHandlerFactory.GetHandler(request).Handle(request).GetAwaiter().GetResult();
             return JObject.Parse(JsonConvert.SerializeObject(result));
         }

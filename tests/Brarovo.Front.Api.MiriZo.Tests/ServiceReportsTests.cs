@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Brarovo.Front.Api.InMemory;
 using Brarovo.Front.Api.MiriZo.LogSender;
-using Brarovo.Front.Api.MiriZo.Models.ReqResp;
 using Brarovo.Front.Api.MiriZo.Properties;
 using Brarovo.Front.Api.MiriZo.RemoteCommands;
 using Brarovo.Front.Api.MiriZo.SessionReport;
@@ -36,16 +35,16 @@ namespace Brarovo.Front.Api.MiriZo.Tests
         }
 
         [Fact]
-        public async Task GetLogPostsTodaysPluginLogAsOneArchive()
+        public void GetLogPostsTodaysPluginLogAsOneArchive()
         {
             using var plugin = Plugin();
-            var request = new WebSocketRequest { id = Guid.NewGuid(), pluginMethod = "GET_LOG" };
+            var requestId = Guid.NewGuid();
 
-            Assert.True((await plugin.CommandHandlerFactory.GetHandler(request).Handle(request)).success);
+            Assert.True((bool)plugin.Run("GET_LOG", null, requestId)["success"]);
 
             var body = Posted("api/log/plugin/files");
             var day = DateTime.Today.ToString("yyyy-MM-dd");
-            Assert.Equal((request.id.ToString(), "100500", $"logs-{day}.zip"), ((string)body["requestId"], (string)body["crmId"], (string)body["files"].Single()["name"]));
+            Assert.Equal((requestId.ToString(), "100500", $"logs-{day}.zip"), ((string)body["requestId"], (string)body["crmId"], (string)body["files"].Single()["name"]));
             var logs = PluginContext.Integration.GetLogsDirectoryPath();
             var zip = Path.Combine(logs, "..", "logs.zip");
             File.WriteAllBytes(zip, Convert.FromBase64String((string)body["files"][0]["content"]));
