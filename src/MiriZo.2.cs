@@ -107,6 +107,7 @@ namespace Brarovo.Front.Api.MiriZo
         /// </summary>
         public void Dispose()
         {
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
             // Pops in reverse order of creation: the timer goes first, so no new check is
             // scheduled once the socket is disposed, and the socket goes before the managers it
             // was built with.

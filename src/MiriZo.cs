@@ -79,6 +79,12 @@ namespace Brarovo.Front.Api.MiriZo
         public static bool SocketState = false;
 
         /// <summary>
+        /// Set once InitializeUiDispatcher has created the Application; false while the host's own
+        /// is reused.
+        /// </summary>
+        private static bool uiApplicationCreated;
+
+        /// <summary>
         /// Creates a WPF Application on its own STA thread so that Application.Current and its
         /// Dispatcher exist for UI work inside the host.
         /// </summary>
@@ -95,6 +101,7 @@ namespace Brarovo.Front.Api.MiriZo
                     // OnExplicitShutdown keeps the dispatcher running with no windows open; it
                     // stops only through ShutdownUiDispatcher.
                     var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+                    uiApplicationCreated = true;
 
                     // Declared as null first so the lambda can refer to itself and unsubscribe
                     // after the first Startup.
@@ -119,16 +126,18 @@ namespace Brarovo.Front.Api.MiriZo
 
         private static void ShutdownUiDispatcher()
         {
-            // Queued, not synchronous, and applied to whichever Application is current, including
+            // Queued, not synchronous, and applied only to the Application created here, never to
             // one the host created.
-            Application.Current.Dispatcher.BeginInvokeShutdown(System.Windows.Threading.DispatcherPriority.Normal);
+            if (uiApplicationCreated)
+                Application.Current.Dispatcher.BeginInvokeShutdown(System.Windows.Threading.DispatcherPriority.Normal);
         }
 
         public void Dispose()
         {
-            // The dispatcher shutdown is queued first, then the activation handler is detached,
-            // then subscriptions are disposed last-in first-out.
+            // The dispatcher shutdown is queued first, then the handlers are detached, then
+            // subscriptions are disposed last-in first-out.
             ShutdownUiDispatcher();
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
 
             if (orgActivationManager != null)
             {
@@ -172,11 +181,12 @@ namespace Brarovo.Front.Api.MiriZo
             SettingsManager.CheckSettingsFile();
 
             var crmInstitutionId = PluginContext.Operations.GetHostRestaurant()?.CrmId.ToString();
-            // Fails when there is no host restaurant or its CrmId string is empty. At that point
-            // the UI thread and the unhandled-exception handler are already in place.
+            // Fails when there is no host restaurant or its CrmId string is empty. The UI thread
+            // and the unhandled-exception handler already in place are released first.
             if (string.IsNullOrEmpty(crmInstitutionId))
             {
                 _logger.Error($"CrmId {crmInstitutionId ?? "<NULL>"} not defined");
+                Dispose();
                 throw new ApplicationException("Crm Id is not defined");
             }
 

@@ -39,10 +39,10 @@ namespace Brarovo.Front.Api.MiriZo.Cheque
                 }
                 else
                 {
-                    // With no placeholder, the last path segment before "?" is taken as the code
-                    // and every occurrence of it is replaced. For example, "a/b/abc?x=1" gives
-                    // "abc".
-                    var drasarenCode = url.Split('?')[0].Split('/').Last();
+                    // With no placeholder, the last non-empty path segment before "?" is taken as
+                    // the code and every occurrence of it is replaced. For example, "a/b/abc?x=1"
+                    // and "a/b/abc/?x=1" give "abc".
+                    var drasarenCode = url.Split('?')[0].Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Last();
                     _logger.InfoOrder("DrasaRen code was " + drasarenCode + "; drasaren code is " + Settings.Default.drasarenRestInstitutionId, order, nameof(GetQR));
 
                     url = url.Replace(drasarenCode, Settings.Default.drasarenRestInstitutionId);

@@ -86,10 +86,10 @@ namespace Brarovo.Front.Api.MiriZo.Helpers
                 res.parentOrderData = ConvertToOrder(parent_order, null, true);
             }
             
-            // Only the first payment of the configured type is looked at, and it counts only when
-            // Approved. Its drasarenPurchaseId is read from JSON in CustomData, or in CardNumber when
+            // Only the first Approved payment of the configured type is looked at. Its
+            // drasarenPurchaseId is read from JSON in CustomData, or in CardNumber when
             // CustomData is null.
-            var applied_payment = a.Payments.FirstOrDefault(x => x.Type.Id == payment_type.Id);
+            var applied_payment = a.Payments.FirstOrDefault(x => x.Type.Id == payment_type.Id && x.Status == PaymentStatus.Approved);
             if (applied_payment != null && applied_payment.Status == PaymentStatus.Approved)
             {
                 string drasarenPurchaseId = null;
@@ -146,7 +146,7 @@ namespace Brarovo.Front.Api.MiriZo.Helpers
                     {
                         if (child_order.Payments.Any(x => x.Type.Id == payment_type.Id && x.Status == PaymentStatus.Approved))
                         {
-                            var child_applied_payment = child_order.Payments.FirstOrDefault(x => x.Type.Id == payment_type.Id);
+                            var child_applied_payment = child_order.Payments.FirstOrDefault(x => x.Type.Id == payment_type.Id && x.Status == PaymentStatus.Approved);
                             string drasarenPurchaseId = null;
                             if (child_applied_payment.AdditionalData is CardPaymentItemAdditionalData cadp)
                             {
@@ -160,10 +160,10 @@ namespace Brarovo.Front.Api.MiriZo.Helpers
                             }
 
                             // A child's Drasaren payment reports the child's ResultSum as amount and
-                            // the id of the child's first payment of any type.
+                            // the id of that approved payment.
                             res.appliedPayments.Add(new AppliedPayment
                             {
-                                id = child_order.Payments.FirstOrDefault()?.Id.ToString(),
+                                id = child_applied_payment.Id.ToString(),
                                 amount = (int)(child_order.ResultSum * (decimal)100),  // округление через конвертацию в инт наших копеек
                                 isDrasarenRestPayment = true,
                                 paidOrderId = child_order.Id.ToString(),

@@ -143,8 +143,17 @@ namespace Brarovo.Front.Api.MiriZo.Orders
 				// Waits at most 1 second at a time so a refreshed deadline is picked up. For
 				// example, a deadline 2.5 s away gives waits of 1 s, 1 s and 0.5 s.
 				var sleepTime = TimeSpan.FromSeconds(Math.Min(1, delta.TotalSeconds));
-				if (sm.WaitOne(sleepTime))
+				try
 				{
+					if (sm.WaitOne(sleepTime))
+					{
+						return true;
+					}
+				}
+				catch (ObjectDisposedException)
+				{
+					// UnblockOrderInternal, or a newer block of the same order, released and
+					// disposed this semaphore between two waits.
 					return true;
 				}
 			}

@@ -17,7 +17,7 @@ namespace Brarovo.Front.Api.MiriZo.Setting
         private readonly SettingsClient settingsClient;
         private readonly CloudSettingsClient cloudSettingsClient;
 
-        public string Server => WebSocketServer.Replace("wss", "https").Replace("ws", "http");
+        public string Server => WebSocketServer.StartsWith("ws") ? "http" + WebSocketServer.Substring(2) : WebSocketServer;
         public string WebSocketServer { get; private set; } = Settings.Default.websocket_server;
 
         public SettingsManager(int moduleId, string serviceName, params string[] syncSettingsNames) : base(moduleId, serviceName, syncSettingsNames)
@@ -28,7 +28,8 @@ namespace Brarovo.Front.Api.MiriZo.Setting
 
         /// <summary>
         /// Reading a setting throws when the config file is corrupt. In that case every file in the
-        /// configs directory is renamed to "*.bac", so the next read starts without them.
+        /// configs directory is renamed to "*.bac", so the next read starts without them. A backup
+        /// left by an earlier recovery gives way to the new one.
         /// </summary>
         public static void CheckSettingsFile()
         {
@@ -43,6 +44,7 @@ namespace Brarovo.Front.Api.MiriZo.Setting
 
                 foreach (var file in Directory.GetFiles(PluginContext.Integration.GetConfigsDirectoryPath()))
                 {
+                    File.Delete(file + ".bac");
                     File.Move(file, file + ".bac");
                 }
             }

@@ -228,7 +228,12 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket
         public async Task ListenSocketAsync(CancellationToken token)
         {
             _logger.Info("Start listen socket");
+            // This listener's own socket: a reconnect puts a new one in the field, which only
+            // the new listener reads.
+            var ws_native = this.ws_native;
             string text = "";
+            // Keeps the bytes of a character split between two frames until the rest arrives.
+            var decoder = Encoding.UTF8.GetDecoder();
 
             while (true)
             {
@@ -270,7 +275,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket
                         else if (result.MessageType == WebSocketMessageType.Text)
                         {
 
-                            text += Encoding.UTF8.GetString(buffer.Take(result.Count).ToArray());
+                            var chars = new char[decoder.GetCharCount(buffer.Array, 0, result.Count)];
+                            text += new string(chars, 0, decoder.GetChars(buffer.Array, 0, result.Count, chars, 0));
                             _logger.Info($"Receive: ({result.EndOfMessage}): {text}");
 
                             if (result.EndOfMessage)

@@ -114,10 +114,21 @@ namespace Brarovo.Front.Api.MiriZo.Tests
         }
 
         [Fact]
+        public void CancelSplitOrderOfABilledOrderWithNoParentChangesNothing()
+        {
+            order.Status = OrderStatus.Bill;
+
+            Assert.Equal("UNKNOWN_ERROR", (string)plugin.Run("cancelSplitOrder", new { childOrderId = order.Id })["errorCode"]);
+
+            Assert.Equal(OrderStatus.Bill, order.Status);
+        }
+
+        [Fact]
         public void ASecondLockIsBlockedAndAnUnlockWithoutLockIsRefused()
         {
             Assert.Equal("ORDER_NOT_LOCKED", (string)plugin.Run("unlockOrder", new { orderId = order.Id })["errorCode"]);
-            Lock(new { orderId = order.Id, duration = 5 });
+            // The second request comes right after the first is answered.
+            plugin.Run("lockOrder", new { orderId = order.Id, duration = 5 });
 
             Assert.Equal("ORDER_BLOCKED", (string)plugin.Run("lockOrder", new { orderId = order.Id })["errorCode"]);
         }
@@ -193,7 +204,8 @@ namespace Brarovo.Front.Api.MiriZo.Tests
 
             var result = plugin.Run("payOrder", new { orderId = order.Id, amount = 50000 });
 
-            Assert.Equal(2, result["data"]["childOrdersData"].Count());
+            // Each part is answered as it stands after its payment.
+            Assert.Equal(new[] { 30000, 20000 }, result["data"]["childOrdersData"].Select(o => (int)o["appliedPayments"].Single()["amount"]));
             Assert.Equal(new[] { ("Kitchen", 300m, OrderStatus.Closed), ("Bar", 200m, OrderStatus.Closed) },
                 plugin.Host.Orders.Select(o => (PointOfSaleName(o.PaymentList.Single()), o.PaymentList.Single().Sum, o.Status)));
         }

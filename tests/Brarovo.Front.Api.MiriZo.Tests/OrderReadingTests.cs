@@ -120,7 +120,7 @@ namespace Brarovo.Front.Api.MiriZo.Tests
         public void GetOrderInfoListsPaymentsMergesChildOrdersAndAttachesTheParent()
         {
             Order parent = null, child = null;
-            PaymentItem prepay = null;
+            PaymentItem prepay = null, parentPaid = null, childPaid = null;
             using var plugin = new PluginServices(host =>
             {
                 var table = host.AddSection("Hall").AddTable(5);
@@ -128,13 +128,16 @@ namespace Brarovo.Front.Api.MiriZo.Tests
                 var cash = host.AddPaymentType("Cash");
                 parent = host.AddOrder(null, table);
                 parent.AddProduct(host.AddProduct("Soup", 300m));
-                parent.AddPayment(tips, 100m, customData: "{\"drasarenPurchaseId\":\"buy-1\"}");
+                // A payment of the plug-in's type that is not approved comes first on both orders.
+                parent.AddPayment(tips, 10m, PaymentStatus.Unprocessed, "{\"drasarenPurchaseId\":\"buy-0\"}");
+                parentPaid = parent.AddPayment(tips, 100m, customData: "{\"drasarenPurchaseId\":\"buy-1\"}");
                 prepay = parent.AddPayment(cash, 50m);
                 prepay.IsPrepay = true;
                 parent.AddPayment(cash, 10m, PaymentStatus.Unprocessed);
                 child = host.AddOrder(null, table);
                 child.AddProduct(host.AddProduct("Tea", 80m));
-                child.AddPayment(tips, 80m, customData: "{\"drasarenPurchaseId\":\"buy-2\"}");
+                child.AddPayment(tips, 80m, PaymentStatus.Unprocessed, "{\"drasarenPurchaseId\":\"buy-0\"}");
+                childPaid = child.AddPayment(tips, 80m, customData: "{\"drasarenPurchaseId\":\"buy-2\"}");
                 parent.ExternalData["data"] = $"[\"{child.Id}\"]";
                 child.ExternalData["parent"] = parent.Id.ToString();
             });
@@ -144,6 +147,7 @@ namespace Brarovo.Front.Api.MiriZo.Tests
 
             Assert.Equal(new[] { (10000, true, false, "buy-1", parent.Id), (5000, false, true, null, parent.Id), (8000, true, false, "buy-2", child.Id) },
                 info["appliedPayments"].Select(p => ((int)p["amount"], (bool)p["isDrasarenRestPayment"], (bool)p["isPrepay"], (string)p["drasarenPurchaseId"], (Guid)p["paidOrderId"])));
+            Assert.Equal(new[] { parentPaid.Id, prepay.Id, childPaid.Id }, info["appliedPayments"].Select(p => (Guid)p["id"]));
             Assert.Equal(new[] { ("Soup", parent.Id), ("Tea", child.Id) }, info["items"].Select(i => ((string)i["name"], (Guid)i["orderId"])));
             Assert.Equal((38000, 38000), ((int)info["totalAmount"], (int)info["discountTotalAmount"]));
             Assert.Equal((child.Id, 8000, 0), ((Guid)info["childOrders"][0]["orderId"], (int)info["childOrders"][0]["totalAmount"], (int)info["childOrders"][0]["unPaid"]));

@@ -107,11 +107,12 @@ namespace Brarovo.Front.Api.MiriZo.Tests
         [Fact]
         public void TroubleIsPostedToTheService()
         {
-            using var plugin = Plugin();
+            // The service's address has a path whose name holds the letters of the socket scheme.
+            using var plugin = Plugin(host => Settings.Default.websocket_server += "/news");
 
             plugin.TroubleManager.AddTrouble(PluginTroubleType.WebSocketDisconnected, "lost");
 
-            var body = Posted("api/trouble/plugin");
+            var body = Posted("news/api/trouble/plugin");
             Assert.Equal((1, "lost", "100500"), ((int)body["trouble"], (string)body["description"], (string)body["crmId"]));
         }
 

@@ -117,6 +117,12 @@ namespace Brarovo.Front.Api.MiriZo.Tests
 
             Assert.Equal(new[] { file + ".bac" }, Directory.GetFiles(plugin.Host.GetConfigsDirectoryPath()));
             Assert.Equal((-1, "ws://127.0.0.1:5005"), (Settings.Default.qrSurfaceCode, Settings.Default.websocket_server));
+
+            // Spoilt a second time while the first backup is still there.
+            File.WriteAllText(file, "<settings><setting");
+            Settings.Default.Reload();
+            SettingsManager.CheckSettingsFile();
+            Assert.False(File.Exists(file));
         }
     }
 }

@@ -80,6 +80,7 @@ namespace Brarovo.Front.Api.MiriZo.Tests
         public async Task BadRequestsGetInvalidPayloadFormatAndNonJsonGetsNoReply()
         {
             await socket.InitSocketAsync();
+            Next("auth ");
 
             Send("not json");
             var nullReply = Ask("null");
@@ -113,6 +114,40 @@ namespace Brarovo.Front.Api.MiriZo.Tests
             Assert.Equal("POST /api/operation/plugin/callback " + reply, Assert.Single(posts));
             Assert.Equal("auth " + token, lines[lines.IndexOf(posts[0]) - 1]);
             Assert.Equal(WebSocketState.Open, socket.State);
+        }
+
+        [Fact]
+        public async Task AMessageInSeveralPartsKeepsTheLettersSplitBetweenThem()
+        {
+            await socket.InitSocketAsync();
+            Next("auth ");
+            var start = "{\"id\":\"" + Guid.NewGuid() + "\",\"pluginMethod\":\"updateQrDisplaySettings\",\"data\":{\"qrHeaderText\":\"";
+            // Two-byte letters from an odd offset on, so the 64 KB receive buffer ends inside one.
+            var header = (start.Length % 2 == 0 ? "a" : "") + new string('Ж', 40000);
+
+            var bytes = Encoding.UTF8.GetBytes(start + header + "\",\"serviceName\":\"Tips\"}}\n");
+            service.StandardInput.BaseStream.Write(bytes, 0, bytes.Length);
+            service.StandardInput.BaseStream.Flush();
+
+            Assert.True((bool)JObject.Parse(Next("ws "))["success"]);
+            Assert.Equal(header, Settings.Default.qrHeaderText);
+        }
+
+        [Fact]
+        public async Task AReconnectRightAfterAnAnswerKeepsTheNewLinkAnswering()
+        {
+            await socket.InitSocketAsync();
+            Next("auth ");
+            var getTables = "{\"id\":\"" + Guid.NewGuid() + "\",\"pluginMethod\":\"getTables\"}";
+            Ask(getTables);
+
+            // The old listener is still in its pause after that answer. The service may hold the old
+            // link a moment longer and refuse the first connect.
+            Assert.True(await socket.InitSocketAsync() || await socket.InitSocketAsync());
+            Until("connected ");
+            await Task.Delay(2000);
+
+            Assert.True((bool)Ask(getTables)["success"]);
         }
 
         public void Dispose()

@@ -29,10 +29,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
             try
             {
                 string surfCode = request.data.GetValue("qrSurfaceCode")?.ToString();
-                // A missing id is stored as "-1". It is set before qrSurfaceCode is checked, so it
-                // changes in memory even when the request is rejected.
+                // A missing id is stored as "-1". It is set only once qrSurfaceCode is accepted.
                 string drasarenRestInstitutionIdStr = request.data.GetValue("drasarenRestInstitutionId")?.ToString() ?? "-1";
-                Settings.Default.drasarenRestInstitutionId = drasarenRestInstitutionIdStr;
 
                 // A missing or non-numeric code throws and is answered with
                 // ERR_SETTINGS_APPLY_FAILED.
@@ -46,6 +44,7 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                     return command_handle_result;
                 }
 
+                Settings.Default.drasarenRestInstitutionId = drasarenRestInstitutionIdStr;
                 Settings.Default.qrSurfaceCode = qrSurfaceCode;
                 // Settings are saved only on this success path.
                 SettingsSaver.SafeSaveSettings();

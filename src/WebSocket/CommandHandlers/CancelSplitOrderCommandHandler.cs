@@ -85,21 +85,13 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 // Uses the order's own session when one exists, otherwise the global operations.
                 IOperationService childSession = ordersSessionsManager.GetOrderSession(child_order.Id) ?? PluginContext.Operations;
                 
-                // The bill is cancelled first and the order is read again, so the calls below see
-                // the current state.
-                if (child_order.Status == OrderStatus.Bill)
-                {
-                    childSession.CancelBill(child_order, CredentialsHelper.GetCredentials());
-                    child_order= PluginContext.Operations.GetOrderById(child_order.Id);
-                }
-                
-                // A missing "parent" value makes Guid.Parse throw (UNKNOWN_ERROR). By then the
-                // child's bill may already be cancelled.
+                // A missing "parent" value makes Guid.Parse throw (UNKNOWN_ERROR) before anything
+                // is changed.
                 string parent_order_id_str = PluginContext.Operations.TryGetOrderExternalDataByKey(child_order, "parent");
                 IOrder parent_order = PluginContext.Operations.GetOrderById(Guid.Parse(parent_order_id_str));
 
-                // This check runs after the child's bill is cancelled, so that cancellation stays
-                // even when this error is returned.
+                // This check runs before the child's bill is cancelled, so this error leaves the
+                // child as it was.
                 if (parent_order.Status == OrderStatus.Closed)
                 {
                      command_handle_result.success = false;
@@ -109,6 +101,14 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                      return command_handle_result;
                 }
 
+                // The bill is cancelled and the order is read again, so the calls below see the
+                // current state.
+                if (child_order.Status == OrderStatus.Bill)
+                {
+                    childSession.CancelBill(child_order, CredentialsHelper.GetCredentials());
+                    child_order= PluginContext.Operations.GetOrderById(child_order.Id);
+                }
+                
                 if (parent_order.Status == OrderStatus.Bill)
                 {
                     childSession.CancelBill(parent_order, CredentialsHelper.GetCredentials());

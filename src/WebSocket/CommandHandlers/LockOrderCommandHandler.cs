@@ -103,20 +103,30 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 order = PluginContext.Operations.GetOrderById(order.Id);
                 PluginContext.Operations.ChangeOrderComment("Order editing by Sbertips...", order, CredentialsHelper.GetCredentials());
                 order = PluginContext.Operations.GetOrderById(order.Id);
-                // Blocking runs in the background and is not awaited. The reply below reports
-                // success even if BlockOrder later throws; that failure is only logged.
-                Task.Run(() =>
+                // Blocking runs in the background for the whole hold. The reply waits until the
+                // hold exists, so the next request sees it; if BlockOrder throws first, the failure
+                // is logged and answered as UNKNOWN_ERROR.
+                var blockFailed = false;
+                var blocking = Task.Run(() =>
                 {
                     try
                     {
                         ordersSessionsManager.BlockOrder(order, duration);
-                        result.success = true;
                     }
                     catch (Exception exception)
                     {
+                        blockFailed = true;
                         _logger.ErrorOrder("Error while blocking order by lock order request", order, exception);
                     }
                 });
+                while (ordersSessionsManager.GetOrderSession(orderId) == null && !blocking.IsCompleted)
+                {
+                    await Task.Delay(10);
+                }
+                if (blockFailed)
+                {
+                    throw new InvalidOperationException($"Order {orderId} was not blocked");
+                }
                 result.success = true;
                 result.description = $"CrmId: {crmId}. Order successfully locked";
                 result.data = new

@@ -502,8 +502,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                             }
 
                             // The response shape depends on the method. printFiscalReceipt lists
-                            // each part as printed, and the other methods return every part
-                            // converted.
+                            // each part as printed, and the other methods return every part as
+                            // converted after its payment, with its point of sale.
                             response.success = true;
                             switch (request.pluginMethod)
                             {
@@ -515,10 +515,10 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                                     };
                                     break;
                                 case "payOrder":
-                                    response.data = new { childOrdersData = orders.Select(x => OrderConverter.ConvertToOrder(x)) };
+                                    response.data = new { childOrdersData = response_orders };
                                     break;
                                 case "splitOrder":
-                                    response.data = new { childOrdersData = orders.Select(x => OrderConverter.ConvertToOrder(x)) };
+                                    response.data = new { childOrdersData = response_orders };
                                     break;
                             }
 
@@ -594,7 +594,7 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                                         _logger.Info("Change ExternalPaymentItemCustomData");
                                         operations.ChangePaymentItemCustomData(
                                             JsonConvert.SerializeObject(PaymentDataHelper.Create(request.id, check_split_result?.PointOfSale?.Name, drasarenPurchaseId)),
-                                            payment_item, PluginContext.Operations.GetOrderById(order.Id), CredentialsHelper.GetCredentials());
+                                            external_payment_item, PluginContext.Operations.GetOrderById(order.Id), CredentialsHelper.GetCredentials());
                                     }
                                     _logger.Info($"Payments: {JsonConvert.SerializeObject(order.Payments, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore })}");
                                 }
