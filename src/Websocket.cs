@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO.Compression;
@@ -114,11 +115,12 @@ namespace Brarovo.Front.Api.MiriZo
 
         /// <summary>
         /// These maps are keyed by order id. Only BlockOrder and UnblockOrder add or remove
-        /// entries, and the pair is always removed together.
+        /// entries, under a lock on semaphores, and the pair is always removed together. The
+        /// handlers read sessions without that lock.
         /// </summary>
         private Dictionary<Guid, Semaphore> semaphores = new Dictionary<Guid, Semaphore>();
 
-        private Dictionary<Guid, IOperationService> sessions = new Dictionary<Guid, IOperationService>();
+        private ConcurrentDictionary<Guid, IOperationService> sessions = new ConcurrentDictionary<Guid, IOperationService>();
 
         #endregion
 
@@ -234,7 +236,12 @@ namespace Brarovo.Front.Api.MiriZo
         public async Task ListenSocketAsync(CancellationToken token)
         {
             _logger.SignedInfo("Start listen socket");
+            // This listener's own socket: a reconnect puts a new one in the field, which only
+            // the new listener reads.
+            var ws_native = this.ws_native;
             string s = "";
+            // Keeps the bytes of a character split between two frames until the rest arrives.
+            var decoder = Encoding.UTF8.GetDecoder();
             while (true)
             {
                 try
@@ -269,9 +276,10 @@ namespace Brarovo.Front.Api.MiriZo
                         }
                         else if (result.MessageType == WebSocketMessageType.Text)
                         {
-                            // The fragment is decoded by itself. A multi-byte UTF-8 character
-                            // split across two frames would not decode correctly.
-                            s += Encoding.UTF8.GetString(buffer.Take(result.Count).ToArray());
+                            // A multi-byte UTF-8 character split across two frames is completed
+                            // by the decoder when its rest arrives.
+                            var chars = new char[decoder.GetCharCount(buffer.Array, 0, result.Count)];
+                            s += new string(chars, 0, decoder.GetChars(buffer.Array, 0, result.Count, chars, 0));
                             _logger.SignedInfo("Receive: (" + result.EndOfMessage.ToString() + "): " + s);
                             if (result.EndOfMessage)
                             {
@@ -661,22 +669,14 @@ namespace Brarovo.Front.Api.MiriZo
                                         else
                                         {
                                             IOperationService os = PluginContext.Operations;
-                                            if (sessions.ContainsKey(childOrderId))
+                                            if (sessions.TryGetValue(childOrderId, out var childSession))
                                             {
-                                                os = sessions[childOrderId];
+                                                os = childSession;
                                             }
 
-                                            // An order in Bill status has its bill cancelled
-                                            // before items are moved. The order is then read
-                                            // again, because its status and revision have changed.
-                                            if (childOrder.Status == OrderStatus.Bill)
-                                            {
-                                                os.CancelBill(childOrder,
-                                                              CredentialsHelper.GetCredentials());
-                                                childOrder =
-                                                    PluginContext.Operations.GetOrderById(childOrder.Id);
-                                            }
-
+                                            // The parent is found and checked before anything
+                                            // is changed, so a missing or closed parent leaves
+                                            // the child as it was.
                                             var parentOrderId =
                                                 PluginContext.Operations.TryGetOrderExternalDataByKey(childOrder,
                                                     "parent");
@@ -688,6 +688,17 @@ namespace Brarovo.Front.Api.MiriZo
                                                 response.description = $"Родительский заказ уже закрыт";
                                                 response.data = new { errorCode = "ORDER_ALREADY_CLOSED" };
                                                 break;
+                                            }
+
+                                            // An order in Bill status has its bill cancelled
+                                            // before items are moved. The order is then read
+                                            // again, because its status and revision have changed.
+                                            if (childOrder.Status == OrderStatus.Bill)
+                                            {
+                                                os.CancelBill(childOrder,
+                                                              CredentialsHelper.GetCredentials());
+                                                childOrder =
+                                                    PluginContext.Operations.GetOrderById(childOrder.Id);
                                             }
 
                                             // Same as for the child: the parent's bill is
@@ -758,9 +769,9 @@ namespace Brarovo.Front.Api.MiriZo
                             // When the order is locked, its held session is used for every change.
                             // Changes made through the plain PluginContext.Operations would have
                             // to compete with the lock that this plugin itself holds.
-                            if (sessions.ContainsKey(data.orderId))
+                            if (sessions.TryGetValue(data.orderId, out var orderSession))
                             {
-                                operations = sessions[data.orderId];
+                                operations = orderSession;
                             }
                             try
                             {
@@ -1078,6 +1089,7 @@ namespace Brarovo.Front.Api.MiriZo
                                                                 response.description = "Заказ заблокирован";
                                                                 response.data = new { errorCode = "ORDER_BLOCKED" };
                                                                 PluginContext.Operations.AddErrorMessage("DRASAREN - заказ заблокирован. Необходимо выйти из заказа.", "DRASAREN");
+                                                                return; // the failure is the answer; the finally blocks release the order and send it
                                                             }
                                                             catch (PaymentActionFailedException ex)
                                                             {
@@ -1121,10 +1133,10 @@ namespace Brarovo.Front.Api.MiriZo
                                                         };
                                                         break;
                                                     case "payOrder":
-                                                        response.data = new { splitOrders = ordersList.Select(x => OrderConverter.ConvertToOrder(x)) };
+                                                        response.data = new { splitOrders = order_splitReponse };
                                                         break;
                                                     case "splitOrder":
-                                                        response.data = new { splitOrders = ordersList.Select(x => OrderConverter.ConvertToOrder(x)) };
+                                                        response.data = new { splitOrders = order_splitReponse };
                                                         break;
                                                 }
 
@@ -1310,6 +1322,7 @@ namespace Brarovo.Front.Api.MiriZo
                                                             response.description = "Заказ заблокирован";
                                                             response.data = new { errorCode = "ORDER_BLOCKED" };
                                                             PluginContext.Operations.AddErrorMessage("DRASAREN - заказ заблокирован. Необходимо выйти из заказа.", "DRASAREN");
+                                                            return; // the failure is the answer; the finally blocks release the order and send it
                                                         }
                                                         catch (PaymentActionFailedException ex)
                                                         {
@@ -1329,6 +1342,7 @@ namespace Brarovo.Front.Api.MiriZo
                                                                 response.description = $"crmId: {CrmId} {ex.Message} {ex.Details} {ex.Reason}";
                                                                 response.data = response.data == null ? new { errorCode = "PAYMENT_ERROR" } : response.data;
                                                                 PluginContext.Operations.AddErrorMessage("DRASAREN - ошибка оплаты. " + ex.Message, "DRASAREN");// ошибка
+                                                                return; // the failure is the answer; the finally blocks release the order and send it
                                                             }
                                                         }
                                                         catch (Exception exception)
@@ -1513,32 +1527,40 @@ namespace Brarovo.Front.Api.MiriZo
         /// </summary>
         private void BlockOrder(IOrder order, int seconds)
         {
-            UnblockOrder(order.Id);
             Semaphore sm = new Semaphore(0, 1);
-            semaphores.Add(order.Id, sm);
+            lock (semaphores)
+            {
+                UnblockOrder(order.Id);
+                semaphores.Add(order.Id, sm);
+            }
             PluginContext.Operations.ExecuteContinuousOperation(os =>
             {
                 os.ChangeOrderComment("Order editing by DrasarenRest...", order,
                                       CredentialsHelper.GetCredentials());
-                if(!sessions.ContainsKey(order.Id))
+                // Stored only while this lock is still the order's current one, so an unlock that
+                // came first leaves no session behind.
+                lock (semaphores)
                 {
-                    sessions.Add(order.Id, os);
-                } else
-                {
-                    sessions[order.Id] = os;
+                    if (semaphores.TryGetValue(order.Id, out var current) && current == sm)
+                    {
+                        sessions[order.Id] = os;
+                    }
                 }
                 // This wait keeps the continuous operation, and the IOperationService it gave,
                 // alive. Once it returns, the delegate ends and the stored session is no longer
                 // used. With a duration of 300, the order stays locked for at most five minutes
                 // unless it is unlocked earlier.
                 sm.WaitOne(TimeSpan.FromSeconds(seconds));
-                // If UnblockOrder already ran, the semaphore is no longer in the map and cleanup
-                // is skipped here. Without this check, the same semaphore would be disposed twice
-                // and the entries removed twice.
-                if(semaphores.TryGetValue(order.Id, out var sm_)) {
-                    sm_?.Dispose();
-                    semaphores.Remove(order.Id);
-                    sessions.Remove(order.Id);
+                // If UnblockOrder already ran, or a newer lock of the order replaced this one, the
+                // map no longer holds this semaphore and cleanup is skipped here. Without this
+                // check, a semaphore would be disposed twice, or the newer lock's entries removed.
+                lock (semaphores)
+                {
+                    if(semaphores.TryGetValue(order.Id, out var sm_) && sm_ == sm) {
+                        sm_?.Dispose();
+                        semaphores.Remove(order.Id);
+                        sessions.TryRemove(order.Id, out _);
+                    }
                 }
             });
         }
@@ -1551,22 +1573,25 @@ namespace Brarovo.Front.Api.MiriZo
         /// </summary>
         private void UnblockOrder(Guid id)
         {
-            if (semaphores.TryGetValue(id, out var sm))
+            lock (semaphores)
             {
-                try
+                if (semaphores.TryGetValue(id, out var sm))
                 {
-                    sm?.Release();
-                    
-                }
-                catch (Exception e)
-                {
-                    _logger.SignedError("Error", e);
-                }
-                finally
-                {
-                    sm?.Dispose();
-                    semaphores.Remove(id);
-                    sessions.Remove(id);
+                    try
+                    {
+                        sm?.Release();
+                        
+                    }
+                    catch (Exception e)
+                    {
+                        _logger.SignedError("Error", e);
+                    }
+                    finally
+                    {
+                        sm?.Dispose();
+                        semaphores.Remove(id);
+                        sessions.TryRemove(id, out _);
+                    }
                 }
             }
             
