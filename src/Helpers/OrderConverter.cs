@@ -90,7 +90,7 @@ namespace Brarovo.Front.Api.MiriZo.Helpers
             // drasarenPurchaseId is read from JSON in CustomData, or in CardNumber when
             // CustomData is null.
             var applied_payment = a.Payments.FirstOrDefault(x => x.Type.Id == payment_type.Id && x.Status == PaymentStatus.Approved);
-            if (applied_payment != null && applied_payment.Status == PaymentStatus.Approved)
+            if (applied_payment != null)
             {
                 string drasarenPurchaseId = null;
                 if (applied_payment.AdditionalData is CardPaymentItemAdditionalData cadp)

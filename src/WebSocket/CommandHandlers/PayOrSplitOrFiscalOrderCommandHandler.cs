@@ -503,7 +503,7 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
 
                             // The response shape depends on the method. printFiscalReceipt lists
                             // each part as printed, and the other methods return every part as
-                            // converted after its payment, with its point of sale.
+                            // converted after its payment.
                             response.success = true;
                             switch (request.pluginMethod)
                             {
