@@ -30,9 +30,9 @@ namespace Brarovo.Front.Api.MiriZo.Helpers
         private static readonly string terminalId = PluginContext.Operations.GetHostTerminalsGroup().Id.ToString();
 
 
-        public static Models.Order ConvertToOrder(IOrder a, IPointOfSale pos = null, bool include_order_id_and_org_id = false, Guid? child_order_id = null)
+        public static Models.Order ConvertToOrder(IOrder order, IPointOfSale pos = null, bool include_order_id_and_org_id = false, Guid? child_order_id = null)
         {
-            IClient customer = a.CustomerIds.Select(x=>PluginContext.Operations.GetClientById(x)).FirstOrDefault(); //for v9
+            IClient customer = order.CustomerIds.Select(x=>PluginContext.Operations.GetClientById(x)).FirstOrDefault(); //for v9
 
 
             // Matched by exact name from settings; later lines read payment_type.Id, so a payment
@@ -46,40 +46,40 @@ namespace Brarovo.Front.Api.MiriZo.Helpers
             // order must have a table.
             Models.Order res = new Models.Order
             {
-                orderId = include_order_id_and_org_id ? a.Id.ToString() : null,
+                orderId = include_order_id_and_org_id ? order.Id.ToString() : null,
                 organizationId = include_order_id_and_org_id ? organizationId : null,
 
                 childOrderId = child_order_id?.ToString(), //добавлено для того, чтобы свести вместе данные по сформированным, но неоплаченным дочерним заказам и оригиналу. 
 
-                orderParentId = PluginContext.Operations.TryGetOrderExternalDataByKey(a, "parent"),
+                orderParentId = PluginContext.Operations.TryGetOrderExternalDataByKey(order, "parent"),
 
-                orderNumber = a.Number.ToString(),
-                createdAt = a.OpenTime.ToString("yyyy-MM-ddTHH:mm:ss"),
-                waiterId = a.Waiter?.Id.ToString(),
-                waiterDrasarenCode = a.Waiter?.Name.Contains("_") == true ? a.Waiter.Name.Split('_')[1] : null,
-                tableId = a.Tables.FirstOrDefault()?.Id.ToString(),
-                tableNumber = a.Tables.First().Number,
-                status = a.Status.ToString(),
-                isBillPrinted = a.Status == OrderStatus.Bill,
+                orderNumber = order.Number.ToString(),
+                createdAt = order.OpenTime.ToString("yyyy-MM-ddTHH:mm:ss"),
+                waiterId = order.Waiter?.Id.ToString(),
+                waiterDrasarenCode = order.Waiter?.Name.Contains("_") == true ? order.Waiter.Name.Split('_')[1] : null,
+                tableId = order.Tables.FirstOrDefault()?.Id.ToString(),
+                tableNumber = order.Tables.First().Number,
+                status = order.Status.ToString(),
+                isBillPrinted = order.Status == OrderStatus.Bill,
 
 
-                items = GetOrderItems(a, a.Items, pos),
-                discounts = a.AppliedDiscounts.Select(x => new Models.Discount
+                items = GetOrderItems(order, order.Items, pos),
+                discounts = order.AppliedDiscounts.Select(x => new Models.Discount
                 {
-                    id = x.Discount.DiscountType.Name.ToString(),
-                    value = (int)-(x.DiscountSum * (decimal)100) // округление через конвертацию в инт наших копеек
+                    id = x.Discount.DiscountType.Name,
+                    value = (int)-(x.DiscountSum * 100) // округление через конвертацию в инт наших копеек
                 }).ToList(),
 
                 appliedPayments = new List<AppliedPayment>(),
-                totalAmount = (int)(a.FullSum * (decimal)100),  // округление через конвертацию в инт наших копеек
-                discountTotalAmount = (int)(a.ResultSum * (decimal)100),  // округление через конвертацию в инт наших копеек
-                fiscalReceiptBeforePaymentAllowed = a.Tables.FirstOrDefault().RestaurantSection.FiscalChequeBeforePaymentEnabled,
-                isFiscalReceiptPrinted = a.IsFiscalizedBeforePayment ? true : false,
+                totalAmount = (int)(order.FullSum * 100),  // округление через конвертацию в инт наших копеек
+                discountTotalAmount = (int)(order.ResultSum * 100),  // округление через конвертацию в инт наших копеек
+                fiscalReceiptBeforePaymentAllowed = order.Tables.FirstOrDefault().RestaurantSection.FiscalChequeBeforePaymentEnabled,
+                isFiscalReceiptPrinted = order.IsFiscalizedBeforePayment,
             };
 
             // A split-off order holds its parent's id under "parent". The parent is converted with
             // orderId and organizationId filled in and without a point of sale.
-            string parent_id = PluginContext.Operations.TryGetOrderExternalDataByKey(a, "parent");
+            string parent_id = PluginContext.Operations.TryGetOrderExternalDataByKey(order, "parent");
             if (!string.IsNullOrEmpty(parent_id))
             {
                 IOrder parent_order = PluginContext.Operations.GetOrderById(Guid.Parse(parent_id));
@@ -89,7 +89,7 @@ namespace Brarovo.Front.Api.MiriZo.Helpers
             // Only the first Approved payment of the configured type is looked at. Its
             // drasarenPurchaseId is read from JSON in CustomData, or in CardNumber when
             // CustomData is null.
-            var applied_payment = a.Payments.FirstOrDefault(x => x.Type.Id == payment_type.Id && x.Status == PaymentStatus.Approved);
+            var applied_payment = order.Payments.FirstOrDefault(x => x.Type.Id == payment_type.Id && x.Status == PaymentStatus.Approved);
             if (applied_payment != null)
             {
                 string drasarenPurchaseId = null;
@@ -107,34 +107,34 @@ namespace Brarovo.Front.Api.MiriZo.Helpers
                 res.appliedPayments.Add(new AppliedPayment
                 {
                     id = applied_payment.Id.ToString(),
-                    amount = (int)(applied_payment.Sum * (decimal)100),  // округление через конвертацию в инт наших копеек
+                    amount = (int)(applied_payment.Sum * 100),  // округление через конвертацию в инт наших копеек
                     isDrasarenRestPayment= true,
-                    paidOrderId = a.Id.ToString(),
+                    paidOrderId = order.Id.ToString(),
                     drasarenPurchaseId = drasarenPurchaseId,
-                    paidItems = GetOrderItems(a, a.Items).Select(x => new PaidItem {discountPrice = x.discountPrice, discountTotalPrice = x.discountTotalPrice, id = x.id, quantity = x.quantity,  parentItemId = x.parentItemId}).ToList()
+                    paidItems = GetOrderItems(order, order.Items).Select(x => new PaidItem {discountPrice = x.discountPrice, discountTotalPrice = x.discountTotalPrice, id = x.id, quantity = x.quantity,  parentItemId = x.parentItemId}).ToList()
                 });
             }
 
             // Every other approved payment is reported as not Drasaren, keeping its prepay flag.
-            foreach (var payment in a.Payments.Where(x => x.Type.Id != payment_type.Id && x.Status == PaymentStatus.Approved))
+            foreach (var payment in order.Payments.Where(x => x.Type.Id != payment_type.Id && x.Status == PaymentStatus.Approved))
             {
                 res.appliedPayments.Add(new AppliedPayment
                 {
                     id = payment.Id.ToString(),
-                    amount = (int)(payment.Sum * (decimal)100),  // округление через конвертацию в инт наших копеек
+                    amount = (int)(payment.Sum * 100),  // округление через конвертацию в инт наших копеек
                     isDrasarenRestPayment = false,
-                    paidOrderId = a.Id.ToString(),
+                    paidOrderId = order.Id.ToString(),
                     isPrepay = payment.IsPrepay
                 });
-            };
+            }
 
             res.childOrders = new List<ChildOrder>();
             // "data" holds a JSON array of child order Guids. With no such key childOrders stays
             // an empty list.
-            string child_ids = PluginContext.Operations.TryGetOrderExternalDataByKey(a, "data");
+            string child_ids = PluginContext.Operations.TryGetOrderExternalDataByKey(order, "data");
             if (child_ids != null)
             {
-                foreach (Guid child_id in Newtonsoft.Json.JsonConvert.DeserializeObject<List<Guid>>(child_ids))
+                foreach (Guid child_id in JsonConvert.DeserializeObject<List<Guid>>(child_ids))
                 {
                     IOrder child_order = PluginContext.Operations.GetOrderById(child_id);
                     // ReferenceLoopHandling.Ignore keeps Json.NET from throwing on back references
@@ -164,7 +164,7 @@ namespace Brarovo.Front.Api.MiriZo.Helpers
                             res.appliedPayments.Add(new AppliedPayment
                             {
                                 id = child_applied_payment.Id.ToString(),
-                                amount = (int)(child_order.ResultSum * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                amount = (int)(child_order.ResultSum * 100),  // округление через конвертацию в инт наших копеек
                                 isDrasarenRestPayment = true,
                                 paidOrderId = child_order.Id.ToString(),
                                 drasarenPurchaseId = drasarenPurchaseId,
@@ -175,8 +175,8 @@ namespace Brarovo.Front.Api.MiriZo.Helpers
                         // Child items and sums are merged into this order, so items and both
                         // totals cover the original and every live child.
                         res.items.AddRange(GetOrderItems(child_order, child_order.Items, pos));
-                        res.totalAmount = res.totalAmount + (int)(child_order.FullSum * (decimal)100);  // округление через конвертацию в инт наших копеек
-                        res.discountTotalAmount = res.discountTotalAmount + (int)(child_order.ResultSum * (decimal)100);  // округление через конвертацию в инт наших копеек
+                        res.totalAmount = res.totalAmount + (int)(child_order.FullSum * 100);  // округление через конвертацию в инт наших копеек
+                        res.discountTotalAmount = res.discountTotalAmount + (int)(child_order.ResultSum * 100);  // округление через конвертацию в инт наших копеек
 
                         // unPaid is ResultSum minus ProcessedPaymentsSum in kopecks, e.g. 500.00
                         // with 200.00 processed gives 30000.
@@ -187,10 +187,10 @@ namespace Brarovo.Front.Api.MiriZo.Helpers
                             status = child_order.Status.ToString(),
                             fiscalReceiptBeforePaymentAllowed = child_order.Tables.FirstOrDefault().RestaurantSection.FiscalChequeBeforePaymentEnabled,
                             isFiscalReceiptPrinted = child_order.IsFiscalizedBeforePayment,
-                            totalAmount = (int)(child_order.FullSum * (decimal)100),  // округление через конвертацию в инт наших копеек
-                            discountTotalAmount = (int)(child_order.ResultSum * (decimal)100),  // округление через конвертацию в инт наших копеек
-                            unPaid = (int)((child_order.ResultSum - child_order.ProcessedPaymentsSum) * (decimal)100),
-                        }); ;
+                            totalAmount = (int)(child_order.FullSum * 100),  // округление через конвертацию в инт наших копеек
+                            discountTotalAmount = (int)(child_order.ResultSum * 100),  // округление через конвертацию в инт наших копеек
+                            unPaid = (int)((child_order.ResultSum - child_order.ProcessedPaymentsSum) * 100),
+                        });
                     }
                 }
             }
@@ -201,12 +201,12 @@ namespace Brarovo.Front.Api.MiriZo.Helpers
         /// <summary>
         /// Delivery is checked first, so a delivery order is never reported as a banquet.
         /// </summary>
-        static string GetOrderType(IOrder a) {
-            if (a is IDeliveryOrder)
+        static string GetOrderType(IOrder order) {
+            if (order is IDeliveryOrder)
             {
                 return "delivery";
             }
-            if (a.IsBanquetOrder)
+            if (order.IsBanquetOrder)
             {
                 return "banquet";
             }
@@ -248,7 +248,7 @@ namespace Brarovo.Front.Api.MiriZo.Helpers
         {
             // Deleted items are skipped. Items that are neither product nor compound are only
             // logged and left out.
-            List<Item> i = new List<Item>();
+            List<Item> result = new List<Item>();
             
             foreach (var item in items)
             {
@@ -257,189 +257,189 @@ namespace Brarovo.Front.Api.MiriZo.Helpers
 
                     if (item is IOrderProductItem)
                     {
-                        var w = (item as IOrderProductItem);
-                        i.Add(new Item
+                        var productItem = item as IOrderProductItem;
+                        result.Add(new Item
                         {
-                            id = w.Id.ToString(),
+                            id = productItem.Id.ToString(),
                             parentItemId = GetOrderItemParentId(order, item.Id.ToString()),
-                            idInMenu = w.Product.Id.ToString(),
-                            name = w.Product.Name,
-                            totalPrice = (int)(w.Cost * (decimal)100),  // округление через конвертацию в инт наших копеек
-                            quantity = w.Amount,
-                            description = w.Product.Description,
-                            price = (int)(w.Price * (decimal)100),  // округление через конвертацию в инт наших копеек
-                            discountPrice = (int)((w.ResultSum / w.Amount) * (decimal)100),  // округление через конвертацию в инт наших копеек
-                            discountTotalPrice = (int)(w.ResultSum * (decimal)100),  // округление через конвертацию в инт наших копеек
-                            discounts = GetItemDiscounts(order, w),
+                            idInMenu = productItem.Product.Id.ToString(),
+                            name = productItem.Product.Name,
+                            totalPrice = (int)(productItem.Cost * 100),  // округление через конвертацию в инт наших копеек
+                            quantity = productItem.Amount,
+                            description = productItem.Product.Description,
+                            price = (int)(productItem.Price * 100),  // округление через конвертацию в инт наших копеек
+                            discountPrice = (int)((productItem.ResultSum / productItem.Amount) * 100),  // округление через конвертацию в инт наших копеек
+                            discountTotalPrice = (int)(productItem.ResultSum * 100),  // округление через конвертацию в инт наших копеек
+                            discounts = GetItemDiscounts(order, productItem),
                             ingredients = new List<Item>()
                         });
 
 
-                        foreach (var mdf in (item as IOrderProductItem).AssignedModifiers)
+                        foreach (var mdf in productItem.AssignedModifiers)
                         {
-                            i.Last().ingredients.Add(new Item
+                            result.Last().ingredients.Add(new Item
                             {
                                 id = mdf.Id.ToString(),
                                 idInMenu = mdf.Product.Id.ToString(),
                                 name = mdf.Product.Name,
-                                totalPrice = (int)(mdf.Cost * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                totalPrice = (int)(mdf.Cost * 100),  // округление через конвертацию в инт наших копеек
                                 quantity = mdf.Amount,
                                 description = mdf.Product.Description,
-                                price = (int)(mdf.Price * (decimal)100),  // округление через конвертацию в инт наших копеек
-                                discountPrice = (int)((mdf.ResultSum / mdf.Amount) * (decimal)100),  // округление через конвертацию в инт наших копеек
-                                discountTotalPrice = (int)(mdf.ResultSum * (decimal)100)  // округление через конвертацию в инт наших копеек
+                                price = (int)(mdf.Price * 100),  // округление через конвертацию в инт наших копеек
+                                discountPrice = (int)((mdf.ResultSum / mdf.Amount) * 100),  // округление через конвертацию в инт наших копеек
+                                discountTotalPrice = (int)(mdf.ResultSum * 100)  // округление через конвертацию в инт наших копеек
                             });
 
                             // Each modifier's sums are folded into its dish, so a dish's totals
                             // always include its modifiers while the modifier is still listed
                             // under ingredients.
-                            i.Last().totalPrice += i.Last().ingredients.Last().totalPrice;
-                            i.Last().discountPrice += i.Last().ingredients.Last().discountPrice;
-                            i.Last().discountTotalPrice += i.Last().ingredients.Last().discountTotalPrice;
+                            result.Last().totalPrice += result.Last().ingredients.Last().totalPrice;
+                            result.Last().discountPrice += result.Last().ingredients.Last().discountPrice;
+                            result.Last().discountTotalPrice += result.Last().ingredients.Last().discountTotalPrice;
 
                         }
 
                         // The dish price is rebuilt from a total that now includes its modifiers,
                         // and the cast truncates. Example: 2 portions costing 300.00 with a 25.00
                         // modifier give totalPrice 32500 and price 16250 kopecks.
-                        i.Last().price = (int)(i.Last().totalPrice / (decimal)(i.Last().quantity));
+                        result.Last().price = (int)(result.Last().totalPrice / result.Last().quantity);
                         continue;
                     }
 
 
                     if (item is IOrderCompoundItem)
                     {
-                        var x = ( item as IOrderCompoundItem );
-                        if (x.PrimaryComponent != null)
+                        var compoundItem = item as IOrderCompoundItem;
+                        if (compoundItem.PrimaryComponent != null)
                         {
                             // For compound components the parent item id comes from the dish
                             // comment text, not from order external data, and both components
                             // carry the whole dish Amount.
-                            i.Add(new Item
+                            result.Add(new Item
                             {
-                                id = x.PrimaryComponent.Id.ToString(),
-                                parentItemId = x.Comment?.Comment,
-                                idInMenu = x.PrimaryComponent.Product.Id.ToString(),
-                                name = x.PrimaryComponent.Product.Name,
-                                totalPrice = (int)(x.PrimaryComponent.Cost * (decimal)100),  // округление через конвертацию в инт наших копеек
-                                quantity = x.Amount,
-                                description = x.PrimaryComponent.Product.Description,
-                                price = (int)(x.PrimaryComponent.Price * (decimal)100),  // округление через конвертацию в инт наших копеек
-                                discountPrice = (int)((x.PrimaryComponent.ResultSum / x.Amount) * (decimal)100),  // округление через конвертацию в инт наших копеек
-                                discountTotalPrice = (int)(x.PrimaryComponent.ResultSum * (decimal)100),  // округление через конвертацию в инт наших копеек
-                                discounts = GetItemDiscounts(order, x.PrimaryComponent),
+                                id = compoundItem.PrimaryComponent.Id.ToString(),
+                                parentItemId = compoundItem.Comment?.Comment,
+                                idInMenu = compoundItem.PrimaryComponent.Product.Id.ToString(),
+                                name = compoundItem.PrimaryComponent.Product.Name,
+                                totalPrice = (int)(compoundItem.PrimaryComponent.Cost * 100),  // округление через конвертацию в инт наших копеек
+                                quantity = compoundItem.Amount,
+                                description = compoundItem.PrimaryComponent.Product.Description,
+                                price = (int)(compoundItem.PrimaryComponent.Price * 100),  // округление через конвертацию в инт наших копеек
+                                discountPrice = (int)((compoundItem.PrimaryComponent.ResultSum / compoundItem.Amount) * 100),  // округление через конвертацию в инт наших копеек
+                                discountTotalPrice = (int)(compoundItem.PrimaryComponent.ResultSum * 100),  // округление через конвертацию в инт наших копеек
+                                discounts = GetItemDiscounts(order, compoundItem.PrimaryComponent),
                                 ingredients = new List<Item>()
                             });
                             // The primary's price is rebuilt only when it has its own modifiers;
                             // otherwise it keeps the component price unless it is also the last
                             // entry.
-                            if (x.PrimaryComponent.Modifiers.Count > 0)
+                            if (compoundItem.PrimaryComponent.Modifiers.Count > 0)
                             {
-                                foreach (var mdf in x.PrimaryComponent.Modifiers)
+                                foreach (var mdf in compoundItem.PrimaryComponent.Modifiers)
                                 {
-                                    i.Last().ingredients.Add(new Item
+                                    result.Last().ingredients.Add(new Item
                                     {
                                         id = mdf.Id.ToString(),
                                         idInMenu = mdf.Product.Id.ToString(),
                                         name = mdf.Product.Name,
-                                        totalPrice = (int)(mdf.Cost * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                        totalPrice = (int)(mdf.Cost * 100),  // округление через конвертацию в инт наших копеек
                                         quantity = mdf.Amount,
                                         description = mdf.Product.Description,
-                                        price = (int)(mdf.Price * (decimal)100),  // округление через конвертацию в инт наших копеек
-                                        discountPrice = (int)((mdf.ResultSum / mdf.Amount) * (decimal)100),  // округление через конвертацию в инт наших копеек
-                                        discountTotalPrice = (int)(mdf.ResultSum * (decimal)100)  // округление через конвертацию в инт наших копеек
+                                        price = (int)(mdf.Price * 100),  // округление через конвертацию в инт наших копеек
+                                        discountPrice = (int)((mdf.ResultSum / mdf.Amount) * 100),  // округление через конвертацию в инт наших копеек
+                                        discountTotalPrice = (int)(mdf.ResultSum * 100)  // округление через конвертацию в инт наших копеек
                                 });
 
-                                    i.Last().totalPrice += i.Last().ingredients.Last().totalPrice;
-                                    i.Last().discountPrice += i.Last().ingredients.Last().discountPrice;
-                                    i.Last().discountTotalPrice += i.Last().ingredients.Last().discountTotalPrice;
+                                    result.Last().totalPrice += result.Last().ingredients.Last().totalPrice;
+                                    result.Last().discountPrice += result.Last().ingredients.Last().discountPrice;
+                                    result.Last().discountTotalPrice += result.Last().ingredients.Last().discountTotalPrice;
 
                                 }
-                                i.Last().price = (int)(i.Last().totalPrice / (decimal)(i.Last().quantity));
+                                result.Last().price = (int)(result.Last().totalPrice / result.Last().quantity);
                             }
                         }
 
-                        if (x.SecondaryComponent != null)
+                        if (compoundItem.SecondaryComponent != null)
                         {
-                            i.Add(new Item
+                            result.Add(new Item
                             {
-                                id = x.SecondaryComponent.Id.ToString(),
-                                idInMenu = x.SecondaryComponent.Product.Id.ToString(),
-                                parentItemId = x.Comment?.Comment,
-                                name = x.SecondaryComponent.Product.Name,
-                                totalPrice = (int)(x.SecondaryComponent.Cost * (decimal)100),  // округление через конвертацию в инт наших копеек
-                                quantity = x.Amount,
-                                description = x.SecondaryComponent.Product.Description,
-                                price = (int)(x.SecondaryComponent.Price * (decimal)100),  // округление через конвертацию в инт наших копеек
-                                discountPrice = (int)((x.SecondaryComponent.ResultSum / x.Amount) * (decimal)100),  // округление через конвертацию в инт наших копеек
-                                discountTotalPrice = (int)(x.SecondaryComponent.ResultSum * (decimal)100),  // округление через конвертацию в инт наших копеек
-                                discounts = GetItemDiscounts(order, x.SecondaryComponent),
+                                id = compoundItem.SecondaryComponent.Id.ToString(),
+                                idInMenu = compoundItem.SecondaryComponent.Product.Id.ToString(),
+                                parentItemId = compoundItem.Comment?.Comment,
+                                name = compoundItem.SecondaryComponent.Product.Name,
+                                totalPrice = (int)(compoundItem.SecondaryComponent.Cost * 100),  // округление через конвертацию в инт наших копеек
+                                quantity = compoundItem.Amount,
+                                description = compoundItem.SecondaryComponent.Product.Description,
+                                price = (int)(compoundItem.SecondaryComponent.Price * 100),  // округление через конвертацию в инт наших копеек
+                                discountPrice = (int)((compoundItem.SecondaryComponent.ResultSum / compoundItem.Amount) * 100),  // округление через конвертацию в инт наших копеек
+                                discountTotalPrice = (int)(compoundItem.SecondaryComponent.ResultSum * 100),  // округление через конвертацию в инт наших копеек
+                                discounts = GetItemDiscounts(order, compoundItem.SecondaryComponent),
                                 ingredients = new List<Item>()
                             });
-                            if (x.SecondaryComponent.Modifiers.Count > 0)
+                            if (compoundItem.SecondaryComponent.Modifiers.Count > 0)
                             {
-                                foreach (var mdf in x.SecondaryComponent.Modifiers)
+                                foreach (var mdf in compoundItem.SecondaryComponent.Modifiers)
                                 {
-                                    i.Last().ingredients.Add(new Item
+                                    result.Last().ingredients.Add(new Item
                                     {
                                         id = mdf.Id.ToString(),
                                         idInMenu = mdf.Product.Id.ToString(),
                                         name = mdf.Product.Name,
-                                        totalPrice = (int)(mdf.Cost * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                        totalPrice = (int)(mdf.Cost * 100),  // округление через конвертацию в инт наших копеек
                                         quantity = mdf.Amount,
                                         description = mdf.Product.Description,
-                                        price = (int)(mdf.Price * (decimal)100),  // округление через конвертацию в инт наших копеек
-                                        discountPrice = (int)((mdf.ResultSum / mdf.Amount) * (decimal)100),  // округление через конвертацию в инт наших копеек
-                                        discountTotalPrice = (int)(mdf.ResultSum * (decimal)100)  // округление через конвертацию в инт наших копеек
+                                        price = (int)(mdf.Price * 100),  // округление через конвертацию в инт наших копеек
+                                        discountPrice = (int)((mdf.ResultSum / mdf.Amount) * 100),  // округление через конвертацию в инт наших копеек
+                                        discountTotalPrice = (int)(mdf.ResultSum * 100)  // округление через конвертацию в инт наших копеек
                                 });
 
-                                    i.Last().totalPrice += i.Last().ingredients.Last().totalPrice;
-                                    i.Last().discountPrice += i.Last().ingredients.Last().discountPrice;
-                                    i.Last().discountTotalPrice += i.Last().ingredients.Last().discountTotalPrice;
+                                    result.Last().totalPrice += result.Last().ingredients.Last().totalPrice;
+                                    result.Last().discountPrice += result.Last().ingredients.Last().discountPrice;
+                                    result.Last().discountTotalPrice += result.Last().ingredients.Last().discountTotalPrice;
                                 }
                             }
                         }
 
                         // Common modifiers of a compound dish go to the last entry added: the
                         // secondary component when there is one, otherwise the primary.
-                        foreach (var mdf in x.CommonModifiers)
+                        foreach (var mdf in compoundItem.CommonModifiers)
                         {
-                            i.Last().ingredients.Add(new Item
+                            result.Last().ingredients.Add(new Item
                             {
                                 id = mdf.Id.ToString(),
                                 idInMenu = mdf.Product.Id.ToString(),
                                 name = mdf.Product.Name,
-                                totalPrice = (int)(mdf.Cost * (decimal)100),  // округление через конвертацию в инт наших копеек
+                                totalPrice = (int)(mdf.Cost * 100),  // округление через конвертацию в инт наших копеек
                                 quantity = mdf.Amount,
                                 description = mdf.Product.Description,
-                                price = (int)(mdf.Price * (decimal)100),  // округление через конвертацию в инт наших копеек
-                                discountPrice = (int)((mdf.ResultSum / mdf.Amount) * (decimal)100),  // округление через конвертацию в инт наших копеек
-                                discountTotalPrice = (int)(mdf.ResultSum * (decimal)100)  // округление через конвертацию в инт наших копеек
+                                price = (int)(mdf.Price * 100),  // округление через конвертацию в инт наших копеек
+                                discountPrice = (int)((mdf.ResultSum / mdf.Amount) * 100),  // округление через конвертацию в инт наших копеек
+                                discountTotalPrice = (int)(mdf.ResultSum * 100)  // округление через конвертацию в инт наших копеек
                             });
 
-                            i.Last().totalPrice += i.Last().ingredients.Last().totalPrice;
-                            i.Last().discountPrice += i.Last().ingredients.Last().discountPrice;
-                            i.Last().discountTotalPrice += i.Last().ingredients.Last().discountTotalPrice;
+                            result.Last().totalPrice += result.Last().ingredients.Last().totalPrice;
+                            result.Last().discountPrice += result.Last().ingredients.Last().discountPrice;
+                            result.Last().discountTotalPrice += result.Last().ingredients.Last().discountTotalPrice;
                         }
 
                         // Rebuilds the price of that last entry from its total including all
                         // modifiers folded into it.
-                        i.Last().price = (int)(i.Last().totalPrice / (decimal)i.Last().quantity);
+                        result.Last().price = (int)(result.Last().totalPrice / result.Last().quantity);
 
                         continue;
                     }
 
-                    _logger.SignedInfo($"{item.Id} {item.GetType().FullName.ToString()}", nameof(GetOrderItems));
+                    _logger.SignedInfo($"{item.Id} {item.GetType().FullName}", nameof(GetOrderItems));
                 }
             }
 
             // orderId is stamped with the order passed in, so items of a child merged into a
             // parent keep the child's id.
-            foreach (Item itm in i) {
+            foreach (Item itm in result) {
                 itm.orderId = order.Id;
             }
 
-            return i;
+            return result;
         }
 
         /// <summary>
@@ -457,7 +457,7 @@ namespace Brarovo.Front.Api.MiriZo.Helpers
 
             // Whole discount of this item in kopecks; each entry below is subtracted from it and
             // what remains goes onto the last entry.
-            int discont_summ = (int)((item.Cost - item.ResultSum) * (decimal)100);
+            int discount_sum = (int)((item.Cost - item.ResultSum) * 100);
 
             foreach (var discount in order.AppliedDiscounts.Where(   x => x.DiscountSumByOrderItemId != null))
             {
@@ -467,7 +467,7 @@ namespace Brarovo.Front.Api.MiriZo.Helpers
                     {
                         value = (int)(discount.DiscountSumByOrderItemId[item.Id] * 100)
                     });
-                    discont_summ -= (int)(discount.DiscountSumByOrderItemId[item.Id] * 100);
+                    discount_sum -= (int)(discount.DiscountSumByOrderItemId[item.Id] * 100);
                 }
             }
 
@@ -476,22 +476,22 @@ namespace Brarovo.Front.Api.MiriZo.Helpers
             // Order-wide discounts have no per-item split. Each is spread by the item's share of
             // FullSum and then divided by the number of such discounts. Example: FullSum 1000.00,
             // Cost 250.00 and a single 100.00 discount give 2500 kopecks.
-            var skideli2 = order.AppliedDiscounts.Where(x => x.DiscountSumByOrderItemId == null).ToList();
+            var orderDiscounts = order.AppliedDiscounts.Where(x => x.DiscountSumByOrderItemId == null).ToList();
 
-            foreach (var discount in skideli2)
+            foreach (var discount in orderDiscounts)
             {
                 res.Add(new Discount
                 {
                     id = discount.Discount.DiscountType.Name,
-                    value = (int)(discount.DiscountSum * item.Cost / order.FullSum / skideli2.Count() * 100)
+                    value = (int)(discount.DiscountSum * item.Cost / order.FullSum / orderDiscounts.Count() * 100)
                 });
 
-                discont_summ -= res.Last().value;
+                discount_sum -= res.Last().value;
             }
 
-            if (discont_summ != 0)
+            if (discount_sum != 0)
             {
-                res.Last().value += discont_summ;
+                res.Last().value += discount_sum;
             }
             return res;
         }
@@ -509,7 +509,7 @@ namespace Brarovo.Front.Api.MiriZo.Helpers
             // тут мы пишем скидки к позиции попадающие непосредственно на позицию как раньше
             var res = new List<Discount>();
 
-            int discont_summ = (int)((item.Cost - item.ResultSum) * (decimal)100);
+            int discount_sum = (int)((item.Cost - item.ResultSum) * 100);
 
             foreach (var discount in order.AppliedDiscounts.Where(x => x.DiscountSumByOrderItemId != null))
             {
@@ -520,27 +520,27 @@ namespace Brarovo.Front.Api.MiriZo.Helpers
                         id = discount.Discount.DiscountType.Name,
                         value = -(int)(discount.DiscountSumByOrderItemId[item.Id] * 100) // округление через конвертацию в инт наших копеек
                     });
-                    discont_summ -= (int)(discount.DiscountSumByOrderItemId[item.Id] * 100);
+                    discount_sum -= (int)(discount.DiscountSumByOrderItemId[item.Id] * 100);
                 }
             }
 
-            var skideli = order.AppliedDiscounts.Where(x => x.DiscountSumByOrderItemId == null).ToList();
+            var orderDiscounts = order.AppliedDiscounts.Where(x => x.DiscountSumByOrderItemId == null).ToList();
 
-            foreach (var discount in skideli)
+            foreach (var discount in orderDiscounts)
             {
                 res.Add(new Discount
                 {
                     id = discount.Discount.DiscountType.Name,
-                    value = -(int)(discount.DiscountSum * item.Cost / order.FullSum / skideli.Count() * 100) // округление через конвертацию в инт наших копеек
-                }); ;
+                    value = -(int)(discount.DiscountSum * item.Cost / order.FullSum / orderDiscounts.Count() * 100) // округление через конвертацию в инт наших копеек
+                });
 
-                discont_summ += res.Last().value;
+                discount_sum += res.Last().value;
             }
 
-            // Whatever is left in discont_summ after the loops is taken off the last entry.
-            if (discont_summ != 0)
+            // Whatever is left in discount_sum after the loops is taken off the last entry.
+            if (discount_sum != 0)
             {
-                res.Last().value -= discont_summ;
+                res.Last().value -= discount_sum;
             }
             return res;
         }
