@@ -10,6 +10,6 @@ namespace Brarovo.Front.Api.MiriZo
         /// <summary>
         /// Null when no birthday is known.
         /// </summary>
-        public System.DateTime? birthday { get; set; }
+        public DateTime? birthday { get; set; }
     }
 }

@@ -249,7 +249,7 @@ namespace Brarovo.Front.Api.MiriZo
         /// на главном терминале поднимается WebSocket-соединение с сервером плагина,
         /// при переходе в любое другое состояние соединение закрывается.
         /// </summary>
-        private void OnOrganizationActivationStatusChanged(object sender, System.ValueTuple<OrganizationActivationStatus, OrganizationActivationStatus> e)
+        private void OnOrganizationActivationStatusChanged(object sender, (OrganizationActivationStatus, OrganizationActivationStatus) e)
         {
             _logger.Info($"Activation status changed: {e.Item1} -> {e.Item2}");
             // Non-main terminals have no socket, so returning here keeps CloseConnection from
@@ -295,10 +295,10 @@ namespace Brarovo.Front.Api.MiriZo
 
                 // The address can change between checks. A non-empty address that differs from the
                 // current one forces a reconnect even while the socket is open.
-                var adress = settingsManager.GetAndUpdateWebSocketServerAddress();
+                var address = settingsManager.GetAndUpdateWebSocketServerAddress();
                 var isChangeServer = false;
 
-                if (!string.IsNullOrEmpty(adress) && adress != socket.Server)
+                if (!string.IsNullOrEmpty(address) && address != socket.Server)
                 {
                     _logger.Info("Переключаем на новый сервер");
                     isChangeServer = true;

@@ -3,7 +3,7 @@ using System;
 namespace Brarovo.Front.Api.MiriZo
 {
     /// <summary>
-    /// Register details; lives in PaymentResponse.cs despite its name.
+    /// Register details.
     /// </summary>
     public class RegisterInfo
     {

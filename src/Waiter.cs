@@ -4,10 +4,6 @@ namespace Brarovo.Front.Api.MiriZo
 {
     public class Waiter
     {
-        public Waiter()
-        {
-        }
-
         /// <summary>
         /// Nullable so a waiter without an id can still be represented.
         /// </summary>

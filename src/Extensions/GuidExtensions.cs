@@ -2,7 +2,7 @@ using System;
 
 namespace Brarovo.Front.Api.MiriZo.Extensions
 {
-    public static class GuidExtensionscs
+    public static class GuidExtensions
     {
         /// <summary>
         /// The default of 4 gives "xxxx..xxxx". A count of 18 or more (half of 36 chars), or one
