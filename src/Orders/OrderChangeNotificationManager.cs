@@ -5,6 +5,8 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
+using Brarovo.Front.Api.Data.Common;
+using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.MiriZo.Helpers;
 using Brarovo.Front.Api.MiriZo.Http.Signature;
 using Brarovo.Front.Api.MiriZo.Logger;
@@ -41,7 +43,7 @@ namespace Brarovo.Front.Api.MiriZo.Orders
 			}
 		}
 
-		private void OrderChanged(Front.Api.Data.Common.EntityChangedEventArgs<Brarovo.Front.Api.Data.Orders.IOrder> args)
+		private void OrderChanged(EntityChangedEventArgs<IOrder> args)
 		{
 			try
 			{
@@ -77,8 +79,7 @@ namespace Brarovo.Front.Api.MiriZo.Orders
 								{
 									using (var sr = new StreamReader(stream))
 									{
-										string r = sr.ReadToEnd();
-										_logger.ErrorOrder("WebException response: " + r, args.Entity, ex,
+										_logger.ErrorOrder("WebException response: " + sr.ReadToEnd(), args.Entity, ex,
 											nameof(OrderChanged));
 									}
 								}

@@ -165,8 +165,8 @@ namespace Brarovo.Front.Api.MiriZo.Orders
 		{
 			// Removed before the release, so the waiting loop ends even if the release throws.
 			refreshTimes.TryRemove(id, out _);
-			var r = semaphores.TryRemove(id, out var semaphore);
-			if (r)
+			var removed = semaphores.TryRemove(id, out var semaphore);
+			if (removed)
 			{
 				try
 				{
@@ -186,7 +186,7 @@ namespace Brarovo.Front.Api.MiriZo.Orders
 				}
 			}
 
-			return r;
+			return removed;
 		}
 	}
 }

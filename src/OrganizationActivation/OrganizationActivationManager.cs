@@ -13,6 +13,7 @@ using Brarovo.Front.Api.MiriZo.Logger;
 using Brarovo.Front.Api.MiriZo.OrganizationActivation.Enum;
 using Brarovo.Front.Api.MiriZo.Properties;
 using Brarovo.Front.Api.MiriZo.Setting;
+using Brarovo.Front.Api.UI;
 
 namespace Brarovo.Front.Api.MiriZo.OrganizationActivation
 {
@@ -30,7 +31,7 @@ namespace Brarovo.Front.Api.MiriZo.OrganizationActivation
 		private readonly string serviceName;
 		private readonly int moduleId;
 
-		private static readonly PluginLogger _logger = new PluginLogger("OrganizationActivationManager");
+		private static readonly PluginLogger _logger = new PluginLogger(nameof(OrganizationActivationManager));
 
 		public OrganizationActivationStatus Status
 		{
@@ -110,7 +111,7 @@ namespace Brarovo.Front.Api.MiriZo.OrganizationActivation
 		/// <summary>
 		/// Максимальный интервал запуска обновления статуса после запуска плагина
 		/// </summary>
-		private const int maxStartDelay = (int) 60 * 60 * 1000;
+		private const int maxStartDelay = 60 * TimeConvertConsts.MIN_TO_MS;
 
 		private readonly object updateStatusLock = new object();
 
@@ -124,7 +125,7 @@ namespace Brarovo.Front.Api.MiriZo.OrganizationActivation
 		/// <summary>
 		/// Интервал попытки обновить статус при ошибке сервера
 		/// </summary>
-		private const int minServerErrorUpdateInterval = 1_000 * 60;
+		private const int minServerErrorUpdateInterval = TimeConvertConsts.MIN_TO_MS;
 
 		/// <summary>
 		/// Максимальное количество попыток при ошибке сервера
@@ -204,7 +205,7 @@ namespace Brarovo.Front.Api.MiriZo.OrganizationActivation
 		/// running background update and can spend up to 5 minutes in server-error retries.
 		/// </summary>
 		private void ForceUpdateActivationStatusByButton(
-			(Brarovo.Front.Api.UI.IViewManager viewManager, IReceiptPrinter receiptPrinter) ctx)
+			(IViewManager viewManager, IReceiptPrinter receiptPrinter) ctx)
 		{
 			try
 			{
@@ -436,7 +437,7 @@ namespace Brarovo.Front.Api.MiriZo.OrganizationActivation
 		}
 
 		/// <summary>
-		/// Вызывается из настроек
+		/// Вызывается по кнопке в меню плагинов
 		/// </summary>
 		private (bool success, OrganizationActivationStatus status) ForceUpdateActivationStatus()
 		{
@@ -517,8 +518,7 @@ namespace Brarovo.Front.Api.MiriZo.OrganizationActivation
 		{
 			// Exchange lets only one caller dispose the updater when Dispose and the background
 			// run both stop it.
-			var r = Interlocked.Exchange(ref statusUpdater, null);
-			r?.Dispose();
+			Interlocked.Exchange(ref statusUpdater, null)?.Dispose();
 		}
 
 		public void Dispose()

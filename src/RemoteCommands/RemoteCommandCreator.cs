@@ -7,7 +7,7 @@ namespace Brarovo.Front.Api.MiriZo.RemoteCommands
 {
     public static class RemoteCommandCreator
     {
-        private static readonly PluginLogger _logger = new PluginLogger("RemoteCommandCreator");
+        private static readonly PluginLogger _logger = new PluginLogger(nameof(RemoteCommandCreator));
         private static readonly string AssemblyName = Assembly.GetExecutingAssembly().GetName().Name;
 
         public static BaseRemoteCommand CreateCommand(RemoteCommandResponse response)

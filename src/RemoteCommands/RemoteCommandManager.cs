@@ -15,7 +15,7 @@ namespace Brarovo.Front.Api.MiriZo.RemoteCommands
     public class RemoteCommandManager : IDisposable
     {
         private static readonly PluginLogger _logger = new PluginLogger(nameof(RemoteCommandManager));
-        private const int checkInterval = 60 * 1000;
+        private const int checkInterval = TimeConvertConsts.MIN_TO_MS;
 
         private readonly RemoteCommandClient client;
         private readonly PeriodicWorker worker;

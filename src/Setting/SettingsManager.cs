@@ -12,7 +12,7 @@ namespace Brarovo.Front.Api.MiriZo.Setting
     /// </summary>
     public class SettingsManager : TerminalSettingsSyncer, IPaymentServiceAddressProvider
     {
-        private static readonly PluginLogger _logger = new PluginLogger("SettingsManager");
+        private static readonly PluginLogger _logger = new PluginLogger(nameof(SettingsManager));
 
         private readonly SettingsClient settingsClient;
         private readonly CloudSettingsClient cloudSettingsClient;

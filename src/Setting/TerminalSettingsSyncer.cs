@@ -26,7 +26,7 @@ namespace Brarovo.Front.Api.MiriZo.Setting
         protected readonly int ModuleId;
         protected readonly string ServiceName;
 
-        private static readonly PluginLogger _logger = new PluginLogger("TerminalSettingsSyncer");
+        private static readonly PluginLogger _logger = new PluginLogger(nameof(TerminalSettingsSyncer));
         private const string sendSettingsOperationName = "SetSettings";
         private const string getSettingsOperationName = "GetSettings";
 
@@ -78,7 +78,7 @@ namespace Brarovo.Front.Api.MiriZo.Setting
 
             if (IsMainTerminal)
             {
-                if (initSettings != null && initSettings.Count() > 0)
+                if (initSettings != null && initSettings.Count > 0)
                 {
                     // Applied locally first, then pushed to secondary terminals. The push sends
                     // initSettings only, not the full synced set.
@@ -108,8 +108,7 @@ namespace Brarovo.Front.Api.MiriZo.Setting
             // Subscriptions are disposed in reverse order of adding.
             while (this.Subscriptions.Count > 0)
             {
-                var disposable = this.Subscriptions.Pop();
-                disposable.Dispose();
+                this.Subscriptions.Pop().Dispose();
             }
         }
 
@@ -272,14 +271,14 @@ namespace Brarovo.Front.Api.MiriZo.Setting
             return "";
         }
 
-        private string CheckSettingsNames(List<string> syncSettingsNames)
+        private string CheckSettingsNames(List<string> settingsNames)
         {
             // Returns null when there are no names. Otherwise it returns the unknown names joined
             // by ", ", which is empty when all are known. Matching is case-sensitive.
-            if ((syncSettingsNames == null) || (syncSettingsNames.Count == 0))
+            if ((settingsNames == null) || (settingsNames.Count == 0))
                 return null;
 
-            var invalidSettingsNames = syncSettingsNames.Except(settingsPropertiesNames);
+            var invalidSettingsNames = settingsNames.Except(settingsPropertiesNames);
 
             return String.Join(", ", invalidSettingsNames);
         }

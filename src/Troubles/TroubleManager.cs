@@ -14,7 +14,7 @@ namespace Brarovo.Front.Api.MiriZo.Troubles
     /// </summary>
     public class TroubleManager : IDisposable
     {
-        private static readonly PluginLogger _logger = new PluginLogger("TroubleManager");
+        private static readonly PluginLogger _logger = new PluginLogger(nameof(TroubleManager));
         private readonly TroubleClient client;
 
         private readonly string organizationId;
