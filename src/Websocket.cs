@@ -41,7 +41,7 @@ namespace Brarovo.Front.Api.MiriZo
         /// <summary>
         /// All log entries from this class share this logger name.
         /// </summary>
-        private static readonly PluginLogger _logger = new PluginLogger("Websocket");
+        private static readonly PluginLogger _logger = new PluginLogger(nameof(Websocket));
         public string Server;
         public static string OrganizationId;
         public static string CrmId;
@@ -159,7 +159,7 @@ namespace Brarovo.Front.Api.MiriZo
             this.troubleManager = troubleManager;
         }
 
-        private System.Net.WebSockets.ClientWebSocket ws_native;
+        private ClientWebSocket ws_native;
         /// <summary>
         /// Reads the host ids, builds the bearer token from them, then connects. The listener is
         /// started even if the connect failed, and it returns at once because the socket is not
@@ -178,19 +178,19 @@ namespace Brarovo.Front.Api.MiriZo
 
                 serviceToken = PaymentServiceTokenGenerator.GenerateToken(OrganizationId, TerminalId, CrmId);
 
-                ws_native = new System.Net.WebSockets.ClientWebSocket();
+                ws_native = new ClientWebSocket();
                 ws_native.Options.SetRequestHeader("Authorization", $"Bearer {serviceToken}");
                 // The receive and send buffers are each 65536 bytes, the same size as the receive
                 // buffer used in ListenSocketAsync.
                 ws_native.Options.SetBuffer(1 << 16, 1 << 16);
                 // Ping frames every 10 seconds keep idle connections from being dropped by
                 // proxies.
-                ws_native.Options.KeepAliveInterval = TimeSpan.FromSeconds(10.0);
+                ws_native.Options.KeepAliveInterval = TimeSpan.FromSeconds(10);
 
                 // The address is read again on every init, so a changed setting takes effect on
                 // the next reconnect.
                 Server = settingsManager.GetAndUpdateWebSocketServerAddress();
-                uri = new Uri($"{this.Server}/ws?organizationId={OrganizationId}&terminalId={TerminalId}&crmId={CrmId}&version={MiriZo.FileVersion}");
+                uri = new Uri($"{Server}/ws?organizationId={OrganizationId}&terminalId={TerminalId}&crmId={CrmId}&version={MiriZo.FileVersion}");
                 
                 _logger.SignedInfo("Connect socket to: '" + uri.ToString() + "'");
                 await ws_native.ConnectAsync(uri, source.Token);
@@ -239,7 +239,7 @@ namespace Brarovo.Front.Api.MiriZo
             // This listener's own socket: a reconnect puts a new one in the field, which only
             // the new listener reads.
             var ws_native = this.ws_native;
-            string s = "";
+            string text = "";
             // Keeps the bytes of a character split between two frames until the rest arrives.
             var decoder = Encoding.UTF8.GetDecoder();
             while (true)
@@ -279,25 +279,25 @@ namespace Brarovo.Front.Api.MiriZo
                             // A multi-byte UTF-8 character split across two frames is completed
                             // by the decoder when its rest arrives.
                             var chars = new char[decoder.GetCharCount(buffer.Array, 0, result.Count)];
-                            s += new string(chars, 0, decoder.GetChars(buffer.Array, 0, result.Count, chars, 0));
-                            _logger.SignedInfo("Receive: (" + result.EndOfMessage.ToString() + "): " + s);
+                            text += new string(chars, 0, decoder.GetChars(buffer.Array, 0, result.Count, chars, 0));
+                            _logger.SignedInfo("Receive: (" + result.EndOfMessage.ToString() + "): " + text);
                             if (result.EndOfMessage)
                             {
-                                await HandleMessageAsync(s);
-                                s = "";
+                                await HandleMessageAsync(text);
+                                text = "";
                             }
                         }
                     }
                 }
-                catch (OperationCanceledException ex)
+                catch (OperationCanceledException)
                 {
                     _logger.SignedInfo("Task canceled");
                     return;
                 }
                 catch (Exception ex)
                 {
-                    Exception ex2 = ex.GetInnerException();
-                    _logger.SignedError("Error", ex2);
+                    Exception innerException = ex.GetInnerException();
+                    _logger.SignedError("Error", innerException);
                     _logger.SignedInfo("Reconnect");
                     SendCallbackIfRequired();
                     return;
@@ -367,8 +367,8 @@ namespace Brarovo.Front.Api.MiriZo
                         case "getOrderInfo":
                             // A missing orderId key causes an exception here, which becomes
                             // INTERNAL_ERROR, while an empty value gives INVALID_INPUT.
-                            string orderId1 = request.data.GetValue("orderId").ToString();
-                            if(string.IsNullOrEmpty(orderId1))
+                            string infoOrderIdRaw = request.data.GetValue("orderId").ToString();
+                            if(string.IsNullOrEmpty(infoOrderIdRaw))
                             {
                                 response.success = false;
                                 response.description = "Не передан orderId";
@@ -376,10 +376,10 @@ namespace Brarovo.Front.Api.MiriZo
                             }
                             else
                             {
-                                if (!Guid.TryParse(orderId1, out var orderId))
+                                if (!Guid.TryParse(infoOrderIdRaw, out var orderId))
                                 {
                                     response.success = false;
-                                    response.description = $"Некорректный формат orderId={orderId1}. Должен быть Guid";
+                                    response.description = $"Некорректный формат orderId={infoOrderIdRaw}. Должен быть Guid";
                                     response.data = new { errorCode = "INVALID_INPUT" };
                                 }
                                 else
@@ -529,8 +529,8 @@ namespace Brarovo.Front.Api.MiriZo
                                 }
                                 else
                                 {
-                                    var order_ = PluginContext.Operations.TryGetOrderById(orderIdGuid);
-                                    if (order_ == null)
+                                    var order = PluginContext.Operations.TryGetOrderById(orderIdGuid);
+                                    if (order == null)
                                     {
                                         response.success = false;
                                         response.description = $"Не найден заказ с id {orderIdGuid}";
@@ -544,17 +544,17 @@ namespace Brarovo.Front.Api.MiriZo
                                         // is changed and a new lock is taken.
                                         if (sessions.ContainsKey(orderIdGuid))
                                         {
-                                            UnblockOrder(order_.Id);
+                                            UnblockOrder(order.Id);
                                             Thread.Sleep(1000);
                                         } 
                                         
                                         // The order is read again before and after the comment
                                         // change. Later operations need the current revision of
                                         // the order, and an older copy may be refused.
-                                        order_ = PluginContext.Operations.GetOrderById(order_.Id);
-                                        PluginContext.Operations.ChangeOrderComment("Order editing by Sbertips...", order_,
+                                        order = PluginContext.Operations.GetOrderById(order.Id);
+                                        PluginContext.Operations.ChangeOrderComment("Order editing by Sbertips...", order,
                                                                                     CredentialsHelper.GetCredentials());
-                                        order_ = PluginContext.Operations.GetOrderById(order_.Id);
+                                        order = PluginContext.Operations.GetOrderById(order.Id);
                                         // The lock runs on a pool thread because BlockOrder waits
                                         // inside the continuous operation for up to the full
                                         // duration. The reply below is set at once and does not
@@ -565,7 +565,7 @@ namespace Brarovo.Front.Api.MiriZo
                                         {
                                             try
                                             {
-                                                BlockOrder(order_, duration);
+                                                BlockOrder(order, duration);
                                                 response.success = true;
                                             }
                                             catch (Exception exception)
@@ -584,8 +584,8 @@ namespace Brarovo.Front.Api.MiriZo
                             
                             break;
                         case "unlockOrder":
-                            var orderId2 = request.data.GetValue("orderId").ToString();
-                            if (string.IsNullOrEmpty(orderId2))
+                            var unlockOrderIdRaw = request.data.GetValue("orderId").ToString();
+                            if (string.IsNullOrEmpty(unlockOrderIdRaw))
                             {
                                 response.success = false;
                                 response.description = "Не передан orderId";
@@ -593,16 +593,16 @@ namespace Brarovo.Front.Api.MiriZo
                             }
                             else
                             {
-                                if (!Guid.TryParse(orderId2, out var orderIdGuid))
+                                if (!Guid.TryParse(unlockOrderIdRaw, out var orderIdGuid))
                                 {
                                     response.success = false;
-                                    response.description = $"Некорректный формат orderId={orderId2}. Должен быть Guid";
+                                    response.description = $"Некорректный формат orderId={unlockOrderIdRaw}. Должен быть Guid";
                                     //ОШИБКА
                                 }
                                 else
                                 {
-                                    var order_ = PluginContext.Operations.TryGetOrderById(orderIdGuid);
-                                    if (order_ == null)
+                                    var order = PluginContext.Operations.TryGetOrderById(orderIdGuid);
+                                    if (order == null)
                                     {
                                         response.success = false;
                                         response.description = $"Не найден заказ с id {orderIdGuid}";
@@ -619,7 +619,7 @@ namespace Brarovo.Front.Api.MiriZo
                                         }
                                         else
                                         {
-                                            UnblockOrder(order_.Id);
+                                            UnblockOrder(order.Id);
                                             response.success = true;
                                             response.description = "Заказ успешно разблокирован";
                                         }
@@ -763,7 +763,7 @@ namespace Brarovo.Front.Api.MiriZo
                         case "splitOrder":
                             _logger.SignedInfo("Operation: " + request.pluginMethod);
                             response.success = true;
-                            var data = ((JToken)request.data).ToObject<PaymentRequest>();
+                            var data = request.data.ToObject<PaymentRequest>();
                             
                             IOperationService operations = PluginContext.Operations;
                             // When the order is locked, its held session is used for every change.
@@ -781,13 +781,13 @@ namespace Brarovo.Front.Api.MiriZo
                                 }
                                 var orderId = data.orderId;
                                 // The payment type is matched by its exact name from settings. If
-                                // no type matches, the request fails with PAYMENT_TYPE_NOT_FOUND
-                                // before anything changes.
+                                // no type matches, the request fails before anything changes; the
+                                // catch below answers it with PAYMENT_ERROR and this message.
                                 var payment_type = PluginContext.Operations.GetPaymentTypes().FirstOrDefault(a => a.Name == Settings.Default.payment_type);
                                 var drasarenPurchaseId = data.drasarenPurchaseId;
                                 if (payment_type == null)
                                 {
-                                    throw new Brarovo.Front.Api.MiriZo.Exceptions.ErrorCodeException("Неправильные настройки плагина, перепроверьте тип оплаты", "PAYMENT_TYPE_NOT_FOUND");
+                                    throw new ErrorCodeException("Неправильные настройки плагина, перепроверьте тип оплаты", "PAYMENT_TYPE_NOT_FOUND");
                                 }
                                 IOrder order = PluginContext.Operations.GetOrderById(orderId);
                                 // Amounts arrive in minor units, so 12345 means 123.45. If the
@@ -1006,17 +1006,17 @@ namespace Brarovo.Front.Api.MiriZo
                                             // point of sale. In that case the payment is spread
                                             // over the resulting orders in the order they are
                                             // listed.
-                                            CheckSplitResultDto ordersToPrint = PluginContext.Operations.NeedToSplitOrderBeforePayment(order);
-                                            if (ordersToPrint.CheckSplitRequiredResult == Brarovo.Front.Api.Data.Orders.CheckSplitRequiredResult.SplitRequired)
+                                            CheckSplitResultDto checkSplitResult = PluginContext.Operations.NeedToSplitOrderBeforePayment(order);
+                                            if (checkSplitResult.CheckSplitRequiredResult == CheckSplitRequiredResult.SplitRequired)
                                             {
                                                 _logger.SignedInfo("CheckSplitRequired");
                                                 IReadOnlyList<IOrder> ordersList = operations.SplitOrderBetweenCashRegisters(PluginContext.Operations.GetOrderById(orderId), CredentialsHelper.GetCredentials());
-                                                List<Order> order_splitReponse = new List<Order>();
+                                                List<Order> splitOrders = new List<Order>();
                                                 for (int i=0;  i < ordersList.Count; i++)
                                                 {
                                                     var currOrder = ordersList[i];
 
-                                                    ordersToPrint = PluginContext.Operations.NeedToSplitOrderBeforePayment(PluginContext.Operations.GetOrderById(currOrder.Id));
+                                                    checkSplitResult = PluginContext.Operations.NeedToSplitOrderBeforePayment(PluginContext.Operations.GetOrderById(currOrder.Id));
                                                     // Each split order takes the smaller of what is left
                                                     // of the request and its own unpaid rest. Example: a
                                                     // request of 100.00 and orders with rests of 60 and
@@ -1036,7 +1036,7 @@ namespace Brarovo.Front.Api.MiriZo
                                                                     new PaymentData
                                                                     {
                                                                         id = request.id,
-                                                                        name = ordersToPrint?.PointOfSale?.Name,
+                                                                        name = checkSplitResult?.PointOfSale?.Name,
                                                                         drasarenPurchaseId = drasarenPurchaseId
                                                                     })), null,
                                                             PluginContext.Operations.GetPaymentTypes()
@@ -1053,7 +1053,7 @@ namespace Brarovo.Front.Api.MiriZo
                                                     // are skipped.
                                                     data.amount -= (int)(amount * 100);
                                                     var orderWithPayment = PluginContext.Operations.GetOrderById(currOrder.Id);
-                                                    order_splitReponse.Add(OrderConverter.ConvertToOrder(PluginContext.Operations.GetOrderById(currOrder.Id), pos: ordersToPrint.PointOfSale));
+                                                    splitOrders.Add(OrderConverter.ConvertToOrder(PluginContext.Operations.GetOrderById(currOrder.Id), pos: checkSplitResult.PointOfSale));
                                                     // An order is fiscalized or paid only once its
                                                     // payments cover its ResultSum. Partly covered split
                                                     // orders are left as they are.
@@ -1082,7 +1082,7 @@ namespace Brarovo.Front.Api.MiriZo
                                                             {
                                                                 operations.PayOrder(orderWithPayment, true, CredentialsHelper.GetCredentials());
                                                             }
-                                                            catch (EntityAlreadyInUseException _)
+                                                            catch (EntityAlreadyInUseException)
                                                             {
                                                                 _logger.SignedError("Заказ заблокирован");
                                                                 response.success = false;
@@ -1101,7 +1101,7 @@ namespace Brarovo.Front.Api.MiriZo
                                                                 _logger.SignedError("Error", exception);
                                                                 orderWithPayment = PluginContext.Operations.GetOrderById(currOrder.Id);
                                                                 
-                                                                if (orderWithPayment.Payments.FirstOrDefault(x => x.Type.Name == Brarovo.Front.Api.MiriZo.Properties.Settings.Default.payment_type)?.IsProcessedExternally ?? false)
+                                                                if (orderWithPayment.Payments.FirstOrDefault(x => x.Type.Name == Settings.Default.payment_type)?.IsProcessedExternally ?? false)
                                                                 {
                                                                     throw exception;
                                                                 }
@@ -1133,10 +1133,10 @@ namespace Brarovo.Front.Api.MiriZo
                                                         };
                                                         break;
                                                     case "payOrder":
-                                                        response.data = new { splitOrders = order_splitReponse };
+                                                        response.data = new { splitOrders = splitOrders };
                                                         break;
                                                     case "splitOrder":
-                                                        response.data = new { splitOrders = order_splitReponse };
+                                                        response.data = new { splitOrders = splitOrders };
                                                         break;
                                                 }
 
@@ -1152,14 +1152,14 @@ namespace Brarovo.Front.Api.MiriZo
                                                 // If it is still Waiting, it is deleted and added
                                                 // again so that its custom data carries this
                                                 // request's id.
-                                                var hasExternalPayment = order.Payments.FirstOrDefault(a => ((a.Type.Id == payment_type.Id)));
-                                                if (hasExternalPayment != null && hasExternalPayment.Sum == (external_amount))
+                                                var externalPayment = order.Payments.FirstOrDefault(a => ((a.Type.Id == payment_type.Id)));
+                                                if (externalPayment != null && externalPayment.Sum == (external_amount))
                                                 {
-                                                    _logger.SignedInfo($"ExternalPaymentItem with status '{hasExternalPayment.Status}' on sum {external_amount} exists");
-                                                    if (hasExternalPayment.Status == PaymentStatus.Waiting)
+                                                    _logger.SignedInfo($"ExternalPaymentItem with status '{externalPayment.Status}' on sum {external_amount} exists");
+                                                    if (externalPayment.Status == PaymentStatus.Waiting)
                                                     {
                                                         _logger.SignedInfo("Change ExternalPaymentItemCustomData");
-                                                        operations.DeleteExternalPaymentItem(hasExternalPayment,
+                                                        operations.DeleteExternalPaymentItem(externalPayment,
                                                                                                     PluginContext.Operations
                                                                                                                 .GetOrderById(order
                                                                                                                     .Id),
@@ -1172,7 +1172,7 @@ namespace Brarovo.Front.Api.MiriZo
                                                                     new PaymentData
                                                                     {
                                                                         id = request.id,
-                                                                        name = ordersToPrint?.PointOfSale?.Name,
+                                                                        name = checkSplitResult?.PointOfSale?.Name,
                                                                         drasarenPurchaseId = drasarenPurchaseId
                                                                     })), null,
                                                             PluginContext.Operations.GetPaymentTypes()
@@ -1223,7 +1223,7 @@ namespace Brarovo.Front.Api.MiriZo
                                                                     new PaymentData
                                                                     {
                                                                         id = request.id,
-                                                                        name = ordersToPrint?.PointOfSale?.Name,
+                                                                        name = checkSplitResult?.PointOfSale?.Name,
                                                                         drasarenPurchaseId = drasarenPurchaseId
                                                                     })), null,
                                                             PluginContext.Operations.GetPaymentTypes()
@@ -1256,7 +1256,7 @@ namespace Brarovo.Front.Api.MiriZo
                                                         new PaymentData
                                                         {
                                                             id = request.id,
-                                                            name = ordersToPrint?.PointOfSale?.Name,
+                                                            name = checkSplitResult?.PointOfSale?.Name,
                                                             drasarenPurchaseId = drasarenPurchaseId
                                                         })), null,
                                                 PluginContext.Operations.GetPaymentTypes()
@@ -1291,7 +1291,7 @@ namespace Brarovo.Front.Api.MiriZo
                                                 }
 
                                                 order = PluginContext.Operations.GetOrderById(orderId);
-                                                var paymentItem = order.Payments.FirstOrDefault(x => x.Type.Name == Brarovo.Front.Api.MiriZo.Properties.Settings.Default.payment_type);
+                                                var paymentItem = order.Payments.FirstOrDefault(x => x.Type.Name == Settings.Default.payment_type);
                                                 _logger.SignedInfo($"Check for sum");
                                                 if (order.Payments.Sum(a => a.Sum) >= order.ResultSum)
                                                 {
@@ -1315,7 +1315,7 @@ namespace Brarovo.Front.Api.MiriZo
                                                             operations.PayOrder(PluginContext.Operations.GetOrderById(orderId), true,
                                                                                 CredentialsHelper.GetCredentials());
                                                         }
-                                                        catch (EntityAlreadyInUseException _)
+                                                        catch (EntityAlreadyInUseException)
                                                         {
                                                             _logger.SignedError("Заказ заблокирован");
                                                             response.success = false;
@@ -1414,7 +1414,7 @@ namespace Brarovo.Front.Api.MiriZo
                                 // The exception is rethrown only when the configured payment was
                                 // already processed externally. Otherwise a PAYMENT_ERROR reply is
                                 // built and the staff see a message.
-                                var paymentItem = PluginContext.Operations.TryGetOrderById(data?.orderId ?? Guid.Empty)?.Payments.FirstOrDefault(x => x.Type.Name == Brarovo.Front.Api.MiriZo.Properties.Settings.Default.payment_type); 
+                                var paymentItem = PluginContext.Operations.TryGetOrderById(data?.orderId ?? Guid.Empty)?.Payments.FirstOrDefault(x => x.Type.Name == Settings.Default.payment_type); 
                                 if(paymentItem != null && paymentItem.IsProcessedExternally)
                                 {
                                     throw ex;
@@ -1438,7 +1438,7 @@ namespace Brarovo.Front.Api.MiriZo
                             break;
                     }
                 }
-                catch (OperationCanceledException e)
+                catch (OperationCanceledException)
                 {
                     _logger.SignedInfo("Task canceled");
                 }
@@ -1450,7 +1450,7 @@ namespace Brarovo.Front.Api.MiriZo
                     response.data = new { errorCode = "PAYMENT_ERROR" };
                     PluginContext.Operations.AddErrorMessage("JaltarioTips - ошибка оплаты. " + ex.Message, "JaltarioTips");// ошибка
                 }
-                catch (EntityAlreadyInUseException _)
+                catch (EntityAlreadyInUseException)
                 {
                     _logger.SignedError("Заказ заблокирован");
                     response.success = false;
@@ -1458,7 +1458,7 @@ namespace Brarovo.Front.Api.MiriZo
                     response.data = new { errorCode = "ORDER_BLOCKED" };
                     PluginContext.Operations.AddErrorMessage("JaltarioTips - заказ заблокирован. Необходимо выйти из заказа.", "JaltarioTips");
                 }
-                catch (Brarovo.Front.Api.MiriZo.Exceptions.ErrorCodeException ex)
+                catch (ErrorCodeException ex)
                 {
                     if (request.pluginMethod == "payOrder")
                     {
@@ -1556,8 +1556,8 @@ namespace Brarovo.Front.Api.MiriZo
                 // check, a semaphore would be disposed twice, or the newer lock's entries removed.
                 lock (semaphores)
                 {
-                    if(semaphores.TryGetValue(order.Id, out var sm_) && sm_ == sm) {
-                        sm_?.Dispose();
+                    if(semaphores.TryGetValue(order.Id, out var current) && current == sm) {
+                        current?.Dispose();
                         semaphores.Remove(order.Id);
                         sessions.TryRemove(order.Id, out _);
                     }
@@ -1663,7 +1663,7 @@ namespace Brarovo.Front.Api.MiriZo
                 var user = PluginContext.Operations.GetCurrentUser();
                 var cafe = PluginContext.Operations.GetCafeSessions().FirstOrDefault();
                 _logger.SignedInfo("GetRegisterInfo");
-                var a = JsonConvert.SerializeObject(new
+                var requestJson = JsonConvert.SerializeObject(new
                 {
                     rid = Guid.NewGuid(),
                     method = "get_register_info",
@@ -1675,9 +1675,9 @@ namespace Brarovo.Front.Api.MiriZo
                         Guid_owner = user.Id
                     }
                 });
-                _logger.SignedInfo("Send request via socket: " + a);
+                _logger.SignedInfo("Send request via socket: " + requestJson);
                 
-                await ws_native.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(a)), WebSocketMessageType.Text, true, source.Token).LogExceptions();
+                await ws_native.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(requestJson)), WebSocketMessageType.Text, true, source.Token).LogExceptions();
                 Stopwatch stopWatch = new Stopwatch();
                 stopWatch.Start();
                 while (stopWatch.Elapsed < TimeSpan.FromMinutes(1))

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Brarovo.Front.Api.Data.Cheques;
 using Brarovo.Front.Api.MiriZo.Logger;
 using Brarovo.Front.Api.MiriZo.Properties;
 
@@ -22,7 +23,7 @@ namespace Brarovo.Front.Api.MiriZo.Cheque
             subscriptions.Push(PluginContext.Notifications.CashChequePrinting.Subscribe(CashChequePrinting));
         }
 
-        private Api.Data.Cheques.ShortenedChequeExtensions CashChequePrinting(Guid orderId)
+        private ShortenedChequeExtensions CashChequePrinting(Guid orderId)
         {
             try
             {

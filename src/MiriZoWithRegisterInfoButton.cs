@@ -112,8 +112,7 @@ namespace Brarovo.Front.Api.MiriZo
             // scheduled once the socket is disposed, and the socket goes before the managers it
             // was built with.
             while (subscriptions.Count > 0) {
-                subscriptions.Pop()
-                    .Dispose();
+                subscriptions.Pop().Dispose();
             }
         }
 
