@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Brarovo.Front.Api.MiriZo.Consts;
 using Brarovo.Front.Api.MiriZo.Helpers;
 using Brarovo.Front.Api.MiriZo.Logger;
 using Brarovo.Front.Api.MiriZo.Models.ReqResp;
@@ -47,27 +48,27 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket
         {
             // Keys are matched case-sensitively and must be unique, since Add throws on a
             // duplicate name.
-            handlers.Add("GET_LOG", new GetLogCommandHandler(crmId));
-            handlers.Add("GET_LOG_TEXT", new GetLogTextCommandHandler(crmId));
-            handlers.Add("HEALTH_CHECK", new HealthCheckCommandHandler(crmId));
+            handlers.Add(PluginMethods.GET_LOG, new GetLogCommandHandler(crmId));
+            handlers.Add(PluginMethods.GET_LOG_TEXT, new GetLogTextCommandHandler(crmId));
+            handlers.Add(PluginMethods.HEALTH_CHECK, new HealthCheckCommandHandler(crmId));
 
-            handlers.Add("getOrders", new GetOrdersCommandHandler(crmId));
-            handlers.Add("getOrderInfo", new GetOrderInfoCommandHandler(orderChangeNotificationManager, crmId));
-            handlers.Add("getTables", new GetTablesCommandHandler(crmId));
-            handlers.Add("cancelSplitOrder", new CancelSplitOrderCommandHandler(ordersSessionsManager, crmId));
+            handlers.Add(PluginMethods.GET_ORDERS, new GetOrdersCommandHandler(crmId));
+            handlers.Add(PluginMethods.GET_ORDER_INFO, new GetOrderInfoCommandHandler(orderChangeNotificationManager, crmId));
+            handlers.Add(PluginMethods.GET_TABLES, new GetTablesCommandHandler(crmId));
+            handlers.Add(PluginMethods.CANCEL_SPLIT_ORDER, new CancelSplitOrderCommandHandler(ordersSessionsManager, crmId));
             // One instance is registered under three method names, so any state it keeps is shared
             // across payment, split and fiscal requests.
             var payOrSplitCommandHandler = new PayOrSplitOrFiscalOrderCommandHandler(ordersSessionsManager, crmId);
-            handlers.Add("printFiscalReceipt", payOrSplitCommandHandler);
-            handlers.Add("splitOrder", payOrSplitCommandHandler);
-            handlers.Add("payOrder", payOrSplitCommandHandler);
-            handlers.Add("lockOrder", new LockOrderCommandHandler(ordersSessionsManager, crmId));
-            handlers.Add("unlockOrder", new UnlockOrderCommandHandler(ordersSessionsManager, crmId));
+            handlers.Add(PluginMethods.PRINT_FISCAL_RECEIPT, payOrSplitCommandHandler);
+            handlers.Add(PluginMethods.SPLIT_ORDER, payOrSplitCommandHandler);
+            handlers.Add(PluginMethods.PAY_ORDER, payOrSplitCommandHandler);
+            handlers.Add(PluginMethods.LOCK_ORDER, new LockOrderCommandHandler(ordersSessionsManager, crmId));
+            handlers.Add(PluginMethods.UNLOCK_ORDER, new UnlockOrderCommandHandler(ordersSessionsManager, crmId));
 
-            handlers.Add("getTerminalGroups", new GetTerminalGroupsCommandHandler(ordersSessionsManager, crmId));
+            handlers.Add(PluginMethods.GET_TERMINAL_GROUPS, new GetTerminalGroupsCommandHandler(ordersSessionsManager, crmId));
 
-            handlers.Add("applySettings", new ApplySettingsCommandHandler(crmId));
-            handlers.Add("updateQrDisplaySettings", new UpdateQrDisplaySettingsCommandHandler(crmId));
+            handlers.Add(PluginMethods.APPLY_SETTINGS, new ApplySettingsCommandHandler(crmId));
+            handlers.Add(PluginMethods.UPDATE_QR_DISPLAY_SETTINGS, new UpdateQrDisplaySettingsCommandHandler(crmId));
         }
 
         /// <summary>

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Brarovo.Front.Api.MiriZo.Consts;
 using Brarovo.Front.Api.MiriZo.Extensions;
 using Brarovo.Front.Api.MiriZo.Logger;
 using Brarovo.Front.Api.MiriZo.Models.ReqResp;
@@ -342,7 +343,7 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket
                     if (request == null)
                     {
                         response.success = false;
-                        response.data = new {errorCode = "INVALID_PAYLOAD_FORMAT"};
+                        response.data = new {errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT};
                         response.description = "Request is not valid";
                         needAnswer = true;
                         // Returning inside the try still runs the finally below, which sends the
@@ -354,7 +355,7 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket
                     if (handler == null)
                     {
                         response.success = false;
-                        response.data = new {errorCode = "INVALID_PAYLOAD_FORMAT"};
+                        response.data = new {errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT};
                         response.description = $"Command '{request.pluginMethod}' not supported";
                         needAnswer = true;
                         return;
@@ -365,7 +366,7 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket
                     if (handleResult == null)
                     {
                         response.success = false;
-                        response.data = new {errorCode = "UNKNOWN_ERROR"};
+                        response.data = new {errorCode = PluginErrorCodes.UNKNOWN_ERROR};
                         response.description = "Handler result is null";
                         needAnswer = true;
                         return;
@@ -381,7 +382,7 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket
                 {
                     _logger.Error("Error on handle command", e);
                     response.success = false;
-                    response.data = new {errorCode = "UNKNOWN_ERROR"};
+                    response.data = new {errorCode = PluginErrorCodes.UNKNOWN_ERROR};
                     response.description = $"CrmId: {CrmId}. {e.Message}";
                     needAnswer = true;
                     return;

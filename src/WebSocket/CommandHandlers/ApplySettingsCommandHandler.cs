@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Brarovo.Front.Api.MiriZo.Consts;
 using Brarovo.Front.Api.MiriZo.Helpers;
 using Brarovo.Front.Api.MiriZo.Logger;
 using Brarovo.Front.Api.MiriZo.Models.ReqResp;
@@ -39,8 +40,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     command_handle_result.description = $"CrmId: {crmId}. qrSurfaceCode must be between 0 and 3";
                     command_handle_result.success = false;
-                    command_handle_result.data = new {errorCode = "INVALID_PAYLOAD_FORMAT"};
-                    command_handle_result.errorCode = "INVALID_PAYLOAD_FORMAT";
+                    command_handle_result.data = new {errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT};
+                    command_handle_result.errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT;
                     return command_handle_result;
                 }
 
@@ -59,8 +60,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     success = false,
                     description = $"CrmId: {crmId}. {e.Message}",
-                    errorCode = "ERR_SETTINGS_APPLY_FAILED",
-                    data = new {errorCode = "ERR_SETTINGS_APPLY_FAILED"},
+                    errorCode = PluginErrorCodes.ERR_SETTINGS_APPLY_FAILED,
+                    data = new {errorCode = PluginErrorCodes.ERR_SETTINGS_APPLY_FAILED},
                     needAnswer = true
                 };
             }

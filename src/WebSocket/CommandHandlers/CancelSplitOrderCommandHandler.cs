@@ -8,6 +8,7 @@ using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.Extensions;
+using Brarovo.Front.Api.MiriZo.Consts;
 using Brarovo.Front.Api.MiriZo.Helpers;
 using Brarovo.Front.Api.MiriZo.Logger;
 using Brarovo.Front.Api.MiriZo.Models;
@@ -49,8 +50,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                      command_handle_result.success = false;
                      command_handle_result.description = $"CrmId: {crmId}. cchildOrderId not provided";
-                     command_handle_result.data =new {errorCode = "INVALID_PAYLOAD_FORMAT"};
-                     command_handle_result.errorCode = "INVALID_PAYLOAD_FORMAT";
+                     command_handle_result.data =new {errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT};
+                     command_handle_result.errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT;
                      return command_handle_result;
                 }
 
@@ -58,8 +59,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                      command_handle_result.success = false;
                      command_handle_result.description = $"CrmId: {crmId}. Invalid format for childOrderId={guid}. It must be a Guid";
-                     command_handle_result.data =new {errorCode = "INVALID_PAYLOAD_FORMAT"};
-                     command_handle_result.errorCode = "INVALID_PAYLOAD_FORMAT";
+                     command_handle_result.data =new {errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT};
+                     command_handle_result.errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT;
                      return command_handle_result;
                 }
 
@@ -68,8 +69,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                      command_handle_result.success = false;
                      command_handle_result.description = $"CrmId: {crmId}. Order with childOrderId {child_order_id} not found";
-                     command_handle_result.data =new {errorCode = "ORDER_NOT_FOUND"};
-                     command_handle_result.errorCode = "ORDER_NOT_FOUND";
+                     command_handle_result.data =new {errorCode = PluginErrorCodes.ORDER_NOT_FOUND};
+                     command_handle_result.errorCode = PluginErrorCodes.ORDER_NOT_FOUND;
                      return command_handle_result;
                 }
 
@@ -77,8 +78,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     command_handle_result.success = false;
                     command_handle_result.description = $"CrmId: {crmId}. Order with childOrderId {child_order_id} is already closed";
-                    command_handle_result.data =new {errorCode = "ORDER_ALREADY_CLOSED"};
-                    command_handle_result.errorCode = "ORDER_ALREADY_CLOSED";
+                    command_handle_result.data =new {errorCode = PluginErrorCodes.ORDER_CLOSED};
+                    command_handle_result.errorCode = PluginErrorCodes.ORDER_CLOSED;
                     return command_handle_result;
                 }
                 
@@ -96,8 +97,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                      command_handle_result.success = false;
                      command_handle_result.description = $"CrmId: {crmId}. Parent order is already closed";
-                     command_handle_result.data =new {errorCode = "ORDER_ALREADY_CLOSED"};
-                     command_handle_result.errorCode = "ORDER_ALREADY_CLOSED";
+                     command_handle_result.data =new {errorCode = PluginErrorCodes.ORDER_CLOSED};
+                     command_handle_result.errorCode = PluginErrorCodes.ORDER_CLOSED;
                      return command_handle_result;
                 }
 
@@ -145,8 +146,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 _logger.Error("Order was blocked", e: null);
                 command_handle_result.success = false;
                 command_handle_result.description = $"CrmId: {crmId}. Order was blocked";
-                command_handle_result.data =new {errorCode = "ORDER_BLOCKED"};
-                command_handle_result.errorCode = "ORDER_BLOCKED";
+                command_handle_result.data =new {errorCode = PluginErrorCodes.ORDER_BLOCKED};
+                command_handle_result.errorCode = PluginErrorCodes.ORDER_BLOCKED;
                 PluginContext.Operations.AddErrorMessage("JaltarioTips - заказ заблокирован. Необходимо выйти из заказа.", "JaltarioTips");
                 return command_handle_result;
             }
@@ -157,8 +158,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     success = false,
                     description = $"CrmId: {crmId}. {e.Message}",
-                    errorCode = "UNKNOWN_ERROR",
-                    data = new {errorCode = "UNKNOWN_ERROR"},
+                    errorCode = PluginErrorCodes.UNKNOWN_ERROR,
+                    data = new {errorCode = PluginErrorCodes.UNKNOWN_ERROR},
                     needAnswer = true
                 };
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using JetBrains.Annotations;
+using Brarovo.Front.Api.MiriZo.Consts;
 using Brarovo.Front.Api.MiriZo.Logger;
 using Brarovo.Front.Api.MiriZo.LogSender;
 using Brarovo.Front.Api.MiriZo.Models.ReqResp;
@@ -36,8 +37,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     success = false,
                     description = $"CrmId: {crmId}. {e.Message}",
-                    errorCode = "UNKNOWN_ERROR",
-                    data = new {errorCode = "UNKNOWN_ERROR"},
+                    errorCode = PluginErrorCodes.UNKNOWN_ERROR,
+                    data = new {errorCode = PluginErrorCodes.UNKNOWN_ERROR},
                     needAnswer = true
                 };
             }

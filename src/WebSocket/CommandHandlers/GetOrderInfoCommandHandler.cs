@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Brarovo.Front.Api.MiriZo.Consts;
 using Brarovo.Front.Api.MiriZo.Logger;
 using Brarovo.Front.Api.MiriZo.Helpers;
 using Brarovo.Front.Api.MiriZo.Models.ReqResp;
@@ -35,8 +36,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     result.success = false;
                     result.description = $"CrmId: {crmId}. OrderId is not provided";
-                    result.data = new { errorCode = "INVALID_PAYLOAD_FORMAT" };
-                    result.errorCode = "INVALID_PAYLOAD_FORMAT";
+                    result.data = new { errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT };
+                    result.errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT;
                     return result;
                 }
 
@@ -44,8 +45,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     result.success = false;
                     result.description = $"CrmId: {crmId}. Invalid format orderId={orderIdString}. It must be Guid";
-                    result.data = new { errorCode = "INVALID_PAYLOAD_FORMAT" };
-                    result.errorCode = "INVALID_PAYLOAD_FORMAT";
+                    result.data = new { errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT };
+                    result.errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT;
                     return result;
                 }
 
@@ -56,8 +57,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     result.success = false;
                     result.description = $"CrmId: {crmId}. Order with id {orderId} not found";
-                    result.data = new { errorCode = "ORDER_NOT_FOUND" };
-                    result.errorCode = "ORDER_NOT_FOUND";
+                    result.data = new { errorCode = PluginErrorCodes.ORDER_NOT_FOUND };
+                    result.errorCode = PluginErrorCodes.ORDER_NOT_FOUND;
                     return result;
                 }
 
@@ -79,8 +80,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     success = false,
                     description = $"CrmId: {crmId}. {exception.Message}",
-                    errorCode = "UNKNOWN_ERROR",
-                    data = new { errorCode = "UNKNOWN_ERROR" },
+                    errorCode = PluginErrorCodes.UNKNOWN_ERROR,
+                    data = new { errorCode = PluginErrorCodes.UNKNOWN_ERROR },
                     needAnswer = true
                 };
             }

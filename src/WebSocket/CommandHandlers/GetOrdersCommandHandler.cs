@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Brarovo.Front.Api.MiriZo.Consts;
 using Brarovo.Front.Api.MiriZo.Logger;
 using Brarovo.Front.Api.MiriZo.Models.ReqResp;
 
@@ -33,8 +34,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     result.success = false;
                     result.description = $"CrmId: {crmId}. TableId is not provided";
-                    result.data = new { errorCode = "INVALID_PAYLOAD_FORMAT" };
-                    result.errorCode = "INVALID_PAYLOAD_FORMAT";
+                    result.data = new { errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT };
+                    result.errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT;
                     return result;
                 }
 
@@ -42,8 +43,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     result.success = false;
                     result.description = $"CrmId: {crmId}. Invalid format tableId={tableIdString}. It must be Guid";
-                    result.data = new { errorCode = "INVALID_PAYLOAD_FORMAT" };
-                    result.errorCode = "INVALID_PAYLOAD_FORMAT";
+                    result.data = new { errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT };
+                    result.errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT;
                     return result;
                 }
 
@@ -51,8 +52,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     result.success = false;
                     result.description = $"CrmId: {crmId}. Invalid format withClosed={withClosedString}. It must be bool";
-                    result.data = new { errorCode = "INVALID_PAYLOAD_FORMAT" };
-                    result.errorCode = "INVALID_PAYLOAD_FORMAT";
+                    result.data = new { errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT };
+                    result.errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT;
                     return result;
                 }
 
@@ -95,8 +96,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     success = false,
                     description = $"CrmId: {crmId}. {exception.Message}",
-                    errorCode = "UNKNOWN_ERROR",
-                    data = new { errorCode = "UNKNOWN_ERROR" },
+                    errorCode = PluginErrorCodes.UNKNOWN_ERROR,
+                    data = new { errorCode = PluginErrorCodes.UNKNOWN_ERROR },
                     needAnswer = true
                 };
             }

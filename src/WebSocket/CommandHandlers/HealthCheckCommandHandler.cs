@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Brarovo.Front.Api.MiriZo.Consts;
 using Brarovo.Front.Api.MiriZo.LogSender;
 using Brarovo.Front.Api.MiriZo.Logger;
 using Brarovo.Front.Api.MiriZo.Models.ReqResp;
@@ -45,8 +46,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 return new CommandHandleResult
                 {
                     success = false,
-                    errorCode = "UNKNOWN_ERROR",
-                    data = new { errorCode = "UNKNOWN_ERROR" },
+                    errorCode = PluginErrorCodes.UNKNOWN_ERROR,
+                    data = new { errorCode = PluginErrorCodes.UNKNOWN_ERROR },
                     description = $"CrmId: {request.crmId}. {exception.Message}",
                 };
             }

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Extensions;
+using Brarovo.Front.Api.MiriZo.Consts;
 using Brarovo.Front.Api.MiriZo.Logger;
 using Brarovo.Front.Api.MiriZo.Helpers;
 using Brarovo.Front.Api.MiriZo.Models.ReqResp;
@@ -38,8 +39,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     result.success = false;
                     result.description = $"CrmId: {crmId}. OrderId is not provided";
-                    result.data = new { errorCode = "INVALID_PAYLOAD_FORMAT" };
-                    result.errorCode = "INVALID_PAYLOAD_FORMAT";
+                    result.data = new { errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT };
+                    result.errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT;
                     return result;
                 }
 
@@ -47,8 +48,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     result.success = false;
                     result.description = $"CrmId: {crmId}. Invalid format orderId={orderIdString}. It must be Guid";
-                    result.data = new { errorCode = "INVALID_PAYLOAD_FORMAT" };
-                    result.errorCode = "INVALID_PAYLOAD_FORMAT";
+                    result.data = new { errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT };
+                    result.errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT;
                     return result;
                 }
 
@@ -59,8 +60,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     result.success = false;
                     result.description = $"CrmId: {crmId}. Order with id {orderId} not found";
-                    result.data = new { errorCode = "ORDER_NOT_FOUND" };
-                    result.errorCode = "ORDER_NOT_FOUND";
+                    result.data = new { errorCode = PluginErrorCodes.ORDER_NOT_FOUND };
+                    result.errorCode = PluginErrorCodes.ORDER_NOT_FOUND;
                     return result;
                 }
 
@@ -71,9 +72,9 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     ordersSessionsManager.UnblockOrder(order.Id);
                     result.success = false;
-                    result.data = new { errorCode = "ORDER_ALREADY_CLOSED" };
+                    result.data = new { errorCode = PluginErrorCodes.ORDER_CLOSED };
                     result.description = $"CrmId: {crmId}. Order with id {orderId} is closed";
-                    result.errorCode = "ORDER_ALREADY_CLOSED";
+                    result.errorCode = PluginErrorCodes.ORDER_CLOSED;
                     return result;
                 }
 
@@ -81,9 +82,9 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     ordersSessionsManager.UnblockOrder(order.Id);
                     result.success = false;
-                    result.data = new { errorCode = "ORDER_DELETED" };
+                    result.data = new { errorCode = PluginErrorCodes.ORDER_DELETED };
                     result.description = $"CrmId: {crmId}. Order with id {orderId} is deleted";
-                    result.errorCode = "ORDER_DELETED";
+                    result.errorCode = PluginErrorCodes.ORDER_DELETED;
                     return result;
                 }
 
@@ -92,8 +93,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 if (ordersSessionsManager.GetOrderSession(orderId) != null)
                 {
                     result.success = false;
-                    result.data = new { errorCode = "ORDER_BLOCKED" };
-                    result.errorCode = "ORDER_BLOCKED";
+                    result.data = new { errorCode = PluginErrorCodes.ORDER_BLOCKED };
+                    result.errorCode = PluginErrorCodes.ORDER_BLOCKED;
                     result.description = $"CrmId: {crmId}. Order is already on hold";
                     return result;
                 }
@@ -143,8 +144,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     success = false,
                     description = $"CrmId: {crmId}. {exception.Message}",
-                    errorCode = "UNKNOWN_ERROR",
-                    data = new { errorCode = "UNKNOWN_ERROR" },
+                    errorCode = PluginErrorCodes.UNKNOWN_ERROR,
+                    data = new { errorCode = PluginErrorCodes.UNKNOWN_ERROR },
                     needAnswer = true
                 };
             }

@@ -9,6 +9,7 @@ using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.Extensions;
+using Brarovo.Front.Api.MiriZo.Consts;
 using Brarovo.Front.Api.MiriZo.Helpers;
 using Brarovo.Front.Api.MiriZo.Logger;
 using Brarovo.Front.Api.MiriZo.Models;
@@ -61,8 +62,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     response.success = false;
                     response.description = $"CrmId: {crmId}. Invalid input data";
-                    response.data = new { errorCode = "INVALID_PAYLOAD_FORMAT" };
-                    response.errorCode = "INVALID_PAYLOAD_FORMAT";
+                    response.data = new { errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT };
+                    response.errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT;
                     return response;
                 }
 
@@ -71,8 +72,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     response.success = false;
                     response.description = $"CrmId: {crmId}. OrderId is not provided";
-                    response.data = new { errorCode = "INVALID_PAYLOAD_FORMAT" };
-                    response.errorCode = "INVALID_PAYLOAD_FORMAT";
+                    response.data = new { errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT };
+                    response.errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT;
                     return response;
                 }
 
@@ -84,12 +85,12 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     // payOrder pays the whole order. Requests naming items must use another
                     // method.
-                    if (request.pluginMethod == "payOrder" && payment_request.items != null)
+                    if (request.pluginMethod == PluginMethods.PAY_ORDER && payment_request.items != null)
                     {
                         response.success = false;
                         response.description = $"CrmId: {crmId}. Invalid request format, use partiallyPayOrder";
-                        response.data = new { errorCode = "INVALID_PAYLOAD_FORMAT" };
-                        response.errorCode = "INVALID_PAYLOAD_FORMAT";
+                        response.data = new { errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT };
+                        response.errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT;
                         return response;
                     }
 
@@ -104,8 +105,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                     {
                         response.success = false;
                         response.description = $"CrmId: {crmId}. Invalid plugin settings";
-                        response.data = new { errorCode = "PAYMENT_TYPE_NOT_SUPPORTED" };
-                        response.errorCode = "PAYMENT_TYPE_NOT_SUPPORTED";
+                        response.data = new { errorCode = PluginErrorCodes.PAYMENT_TYPE_NOT_SUPPORTED };
+                        response.errorCode = PluginErrorCodes.PAYMENT_TYPE_NOT_SUPPORTED;
 
                         PluginContext.Operations.AddErrorMessage(
                             "JaltarioTips - ошибка оплаты. Неправильные настройки плагина, перепроверьте тип оплаты", "JaltarioTips");
@@ -119,8 +120,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                     {
                         response.success = false;
                         response.description = $"CrmId: {crmId}. Order not found";
-                        response.data = new { errorCode = "ORDER_NOT_FOUND" };
-                        response.errorCode = "ORDER_NOT_FOUND";
+                        response.data = new { errorCode = PluginErrorCodes.ORDER_NOT_FOUND };
+                        response.errorCode = PluginErrorCodes.ORDER_NOT_FOUND;
 
                         PluginContext.Operations.AddErrorMessage($"JaltarioTips - ошибка оплаты. Заказ с Id #{order_id} не найден", "JaltarioTips");
 
@@ -137,8 +138,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                     {
                         response.success = false;
                         response.description = $"CrmId: {crmId}. Partial payment for discounted order is not allowed";
-                        response.data = new { errorCode = "DISCOUNTED_ITEM_PARTIAL_PAYMENT_NOT_ALLOWED" };
-                        response.errorCode = "DISCOUNTED_ITEM_PARTIAL_PAYMENT_NOT_ALLOWED";
+                        response.data = new { errorCode = PluginErrorCodes.DISCOUNTED_ITEM_PARTIAL_PAYMENT_NOT_ALLOWED };
+                        response.errorCode = PluginErrorCodes.DISCOUNTED_ITEM_PARTIAL_PAYMENT_NOT_ALLOWED;
 
                         PluginContext.Operations.AddErrorMessage(
                             $"JaltarioTips - ошибка оплаты. Заказ #{order.Number}. Частичная оплата для заказа со скидкой не поддерживается", "JaltarioTips");
@@ -155,8 +156,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                     {
                         response.success = false;
                         response.description = $"CrmId: {crmId}. Partial payment without specifying items is not supported";
-                        response.data = new { errorCode = "PAY_AMOUNT_NOT_EQUAL_SUM_TO_PAY" };
-                        response.errorCode = "PAY_AMOUNT_NOT_EQUAL_SUM_TO_PAY";
+                        response.data = new { errorCode = PluginErrorCodes.PAY_AMOUNT_NOT_EQUAL_SUM_TO_PAY };
+                        response.errorCode = PluginErrorCodes.PAY_AMOUNT_NOT_EQUAL_SUM_TO_PAY;
 
                         PluginContext.Operations.AddErrorMessage(
                             $"JaltarioTips - ошибка оплаты. Заказ #{order.Number}. Частичная оплата без указаний позиций не поддерживается", "JaltarioTips");
@@ -166,7 +167,7 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
 
                     // An order in Bill status has to have its bill cancelled before items can be
                     // moved out. The order is read again so the checks below see the new status.
-                    if (order.Status == OrderStatus.Bill && request.pluginMethod == "splitOrder")
+                    if (order.Status == OrderStatus.Bill && request.pluginMethod == PluginMethods.SPLIT_ORDER)
                     {
                         operations.CancelBill(order, CredentialsHelper.GetCredentials());
                         order = PluginContext.Operations.GetOrderById(order.Id);
@@ -186,8 +187,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
 
                         response.success = false;
                         response.description = $"CrmId: {crmId}. Order is already closed";
-                        response.data = new { errorCode = "ORDER_ALREADY_CLOSED" };
-                        response.errorCode = "ORDER_ALREADY_CLOSED";
+                        response.data = new { errorCode = PluginErrorCodes.ORDER_CLOSED };
+                        response.errorCode = PluginErrorCodes.ORDER_CLOSED;
 
                         PluginContext.Operations.AddErrorMessage($"JaltarioTips - ошибка оплаты. Заказ #{order.Number} уже закрыт", "JaltarioTips");
                         return response;
@@ -197,8 +198,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                     {
                         response.success = false;
                         response.description = $"CrmId: {crmId}. Order is already deleted";
-                        response.data = new { errorCode = "ORDER_DELETED" };
-                        response.errorCode = "ORDER_DELETED";
+                        response.data = new { errorCode = PluginErrorCodes.ORDER_DELETED };
+                        response.errorCode = PluginErrorCodes.ORDER_DELETED;
 
                         PluginContext.Operations.AddErrorMessage($"JaltarioTips - ошибка оплаты. Заказ #{order.Number} уже удален", "JaltarioTips");
                         return response;
@@ -210,7 +211,7 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
 
                     // A split needs items and an amount no larger than ResultSum. Otherwise the
                     // request goes on to payment handling for the whole order.
-                    if (request.pluginMethod == "splitOrder" &&
+                    if (request.pluginMethod == PluginMethods.SPLIT_ORDER &&
                         payment_request.amount / 100.0m <= order.ResultSum &&
                         payment_request.items != null)
                     {
@@ -227,8 +228,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                             {
                                 response.success = false;
                                 response.description = $"CrmId: {crmId}. Item with id {request_item.id} not found";
-                                response.data = new { errorCode = "PAYMENT_ERROR" };
-                                response.errorCode = "PAYMENT_ERROR";
+                                response.data = new { errorCode = PluginErrorCodes.PAYMENT_ERROR };
+                                response.errorCode = PluginErrorCodes.PAYMENT_ERROR;
 
                                 PluginContext.Operations.AddErrorMessage($"JaltarioTips - ошибка оплаты. Заказ #{order.Number}. Позиция {request_item.id} не найдена", "JaltarioTips");
                                 return response;
@@ -238,8 +239,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                             {
                                 response.success = false;
                                 response.description = $"CrmId: {crmId}. Invalid item quantity {request_item.id}. Order has {item.Amount}";
-                                response.data = new { errorCode = "PAYMENT_ERROR" };
-                                response.errorCode = "PAYMENT_ERROR";
+                                response.data = new { errorCode = PluginErrorCodes.PAYMENT_ERROR };
+                                response.errorCode = PluginErrorCodes.PAYMENT_ERROR;
 
                                 PluginContext.Operations.AddErrorMessage($"JaltarioTips - ошибка оплаты. Заказ #{order.Number}. Неверное количество позиции {request_item.id}. В заказе есть {item.Amount}", "JaltarioTips");
                                 return response;
@@ -254,8 +255,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                         {
                             response.success = false;
                             response.description = $"CrmId: {crmId}. Sum of items does not match the amount to pay";
-                            response.data = new { errorCode = "PAY_AMOUNT_NOT_EQUAL_SUM_TO_PAY" };
-                            response.errorCode = "PAY_AMOUNT_NOT_EQUAL_SUM_TO_PAY";
+                            response.data = new { errorCode = PluginErrorCodes.PAY_AMOUNT_NOT_EQUAL_SUM_TO_PAY };
+                            response.errorCode = PluginErrorCodes.PAY_AMOUNT_NOT_EQUAL_SUM_TO_PAY;
 
                             PluginContext.Operations.AddErrorMessage(
                                 "JaltarioTips - ошибка оплаты. Сумма по позициям не сходится", "JaltarioTips");
@@ -333,13 +334,13 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                     }
 
                     // payOrder always pays and closes the order once payments cover it.
-                    if (request.pluginMethod == "payOrder")
+                    if (request.pluginMethod == PluginMethods.PAY_ORDER)
                     {
                         _logger.Info("payNewOrder = true");
                         payment_request.payNewOrder = true;
                     }
 
-                    if (request.pluginMethod == "printFiscalReceipt")
+                    if (request.pluginMethod == PluginMethods.PRINT_FISCAL_RECEIPT)
                     {
                         _logger.Info("printFiscalReceipt = true");
                         payment_request.printFiscalReceipt = true;
@@ -447,8 +448,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                                             _logger.ErrorOrder("EntityAlreadyInUseException", new_order, e);
                                             response.success = false;
                                             response.description = $"CrmId: {crmId}. Order was blocked";
-                                            response.data = new { errorCode = "ORDER_BLOCKED" };
-                                            response.errorCode = "ORDER_BLOCKED";
+                                            response.data = new { errorCode = PluginErrorCodes.ORDER_BLOCKED };
+                                            response.errorCode = PluginErrorCodes.ORDER_BLOCKED;
 
                                             PluginContext.Operations.AddErrorMessage(
                                                 "JaltarioTips - заказ заблокирован. Необходимо выйти из заказа.", "JaltarioTips");
@@ -462,8 +463,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                                             _logger.ErrorOrder("PaymentActionFailedException", new_order, e);
                                             response.success = false;
                                             response.description = $"CrmId: {crmId}. {e.Message} {e.Details} {e.Reason}";
-                                            response.data = new { errorCode = "PAYMENT_ERROR" };
-                                            response.errorCode = "PAYMENT_ERROR";
+                                            response.data = new { errorCode = PluginErrorCodes.PAYMENT_ERROR };
+                                            response.errorCode = PluginErrorCodes.PAYMENT_ERROR;
 
                                             PluginContext.Operations.AddErrorMessage(
                                                 $"JaltarioTips - ошибка оплаты. {e.Message}", "JaltarioTips");
@@ -475,8 +476,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                                             _logger.ErrorOrder("Error on payOrder", new_order, e);
                                             response.success = false;
                                             response.description = $"CrmId: {crmId}. {e.Message}";
-                                            response.data = new { errorCode = "PAYMENT_ERROR" };
-                                            response.errorCode = "PAYMENT_ERROR";
+                                            response.data = new { errorCode = PluginErrorCodes.PAYMENT_ERROR };
+                                            response.errorCode = PluginErrorCodes.PAYMENT_ERROR;
 
                                             PluginContext.Operations.AddErrorMessage(
                                                 $"JaltarioTips - ошибка оплаты. {e.Message}", "JaltarioTips");
@@ -507,17 +508,17 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                             response.success = true;
                             switch (request.pluginMethod)
                             {
-                                case "printFiscalReceipt":
+                                case PluginMethods.PRINT_FISCAL_RECEIPT:
                                     response.data = new
                                     {
                                         orderId = payment_request.orderId,
                                         childOrders = orders.Select(x => new { orderId = x.Id, isFiscalReceiptPrinted = true })
                                     };
                                     break;
-                                case "payOrder":
+                                case PluginMethods.PAY_ORDER:
                                     response.data = new { childOrdersData = response_orders };
                                     break;
-                                case "splitOrder":
+                                case PluginMethods.SPLIT_ORDER:
                                     response.data = new { childOrdersData = response_orders };
                                     break;
                             }
@@ -610,8 +611,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                                             response.description = $"CrmId: {crmId}. The sum received is greater than the order sum. Max available sum - " +
                                                                    $"{order.ResultSum - order.Payments.Sum(a => a.Sum)}";
 
-                                            response.data = new { errorCode = "SUM_IS_GREATER" };
-                                            response.errorCode = "SUM_IS_GREATER";
+                                            response.data = new { errorCode = PluginErrorCodes.SUM_IS_GREATER };
+                                            response.errorCode = PluginErrorCodes.SUM_IS_GREATER;
 
                                             PluginContext.Operations.AddErrorMessage(
                                                 $"JaltarioTips - ошибка оплаты. Заказ #{order.Number}. Полученная сумма больше суммы заказа", "JaltarioTips");
@@ -622,8 +623,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
 
                                     response.success = false;
                                     response.description = $"CrmId: {crmId}. Cannot add payment to order, there are already other payments in the order";
-                                    response.data = new { errorCode = "ORDER_HAS_ANOTHER_PAYMENTS" };
-                                    response.errorCode = "ORDER_HAS_ANOTHER_PAYMENTS";
+                                    response.data = new { errorCode = PluginErrorCodes.ORDER_HAS_ANOTHER_PAYMENTS };
+                                    response.errorCode = PluginErrorCodes.ORDER_HAS_ANOTHER_PAYMENTS;
 
                                     PluginContext.Operations.AddErrorMessage(
                                         $"JaltarioTips - ошибка оплаты. Заказ #{order.Number}. В заказе уже есть другие оплаты", "JaltarioTips");
@@ -668,8 +669,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                                     _logger.ErrorOrder("EntityAlreadyInUseException", order, e);
                                     response.success = false;
                                     response.description = $"CrmId: {crmId}. Order was blocked";
-                                    response.data = new { errorCode = "ORDER_BLOCKED" };
-                                    response.errorCode = "ORDER_BLOCKED";
+                                    response.data = new { errorCode = PluginErrorCodes.ORDER_BLOCKED };
+                                    response.errorCode = PluginErrorCodes.ORDER_BLOCKED;
 
                                     PluginContext.Operations.AddErrorMessage(
                                         "JaltarioTips - заказ заблокирован. Необходимо выйти из заказа.", "JaltarioTips");
@@ -682,8 +683,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                                     _logger.ErrorOrder("PaymentActionFailedException", order, e);
                                     response.success = false;
                                     response.description = $"CrmId: {crmId}. {e.Message} {e.Details} {e.Reason}";
-                                    response.data = new { errorCode = "PAYMENT_ERROR" };
-                                    response.errorCode = "PAYMENT_ERROR";
+                                    response.data = new { errorCode = PluginErrorCodes.PAYMENT_ERROR };
+                                    response.errorCode = PluginErrorCodes.PAYMENT_ERROR;
 
                                     PluginContext.Operations.AddErrorMessage(
                                         $"JaltarioTips - ошибка оплаты. {e.Message}", "JaltarioTips");
@@ -696,8 +697,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                                     _logger.ErrorOrder("Error on payOrder", order, e);
                                     response.success = false;
                                     response.description = $"CrmId: {crmId}. {e.Message}";
-                                    response.data = new { errorCode = "PAYMENT_ERROR" };
-                                    response.errorCode = "PAYMENT_ERROR";
+                                    response.data = new { errorCode = PluginErrorCodes.PAYMENT_ERROR };
+                                    response.errorCode = PluginErrorCodes.PAYMENT_ERROR;
 
                                     PluginContext.Operations.AddErrorMessage(
                                         $"JaltarioTips - ошибка оплаты. {e.Message}", "JaltarioTips");
@@ -724,13 +725,13 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
 
                         switch (request.pluginMethod)
                         {
-                            case "printFiscalReceipt":
+                            case PluginMethods.PRINT_FISCAL_RECEIPT:
                                 response.data = new { orderId = payment_request.orderId, isFiscalReceiptPrinted = true };
                                 break;
-                            case "payOrder":
+                            case PluginMethods.PAY_ORDER:
                                 response.data = OrderConverter.ConvertToOrder(order);
                                 break;
-                            case "splitOrder":
+                            case PluginMethods.SPLIT_ORDER:
                                 response.data = OrderConverter.ConvertToOrder(PluginContext.Operations.GetOrderById(payment_request.orderId),
                                     null, false, splitted_order?.Id);
                                 break;
@@ -745,8 +746,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                     _logger.Info(e.ToString());
                     response.success = false;
                     response.description = $"CrmId: {crmId}. Order was blocked";
-                    response.data = new { errorCode = "ORDER_BLOCKED" };
-                    response.errorCode = "ORDER_BLOCKED";
+                    response.data = new { errorCode = PluginErrorCodes.ORDER_BLOCKED };
+                    response.errorCode = PluginErrorCodes.ORDER_BLOCKED;
 
                     PluginContext.Operations.AddErrorMessage(
                         "JaltarioTips - заказ заблокирован. Необходимо выйти из заказа.", "JaltarioTips");
@@ -758,8 +759,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                     _logger.Error("PaymentActionFailedException", e);
                     response.success = false;
                     response.description = $"CrmId: {crmId}. {e.Message} {e.Details} {e.Reason}";
-                    response.data = new { errorCode = "PAYMENT_ERROR" };
-                    response.errorCode = "PAYMENT_ERROR";
+                    response.data = new { errorCode = PluginErrorCodes.PAYMENT_ERROR };
+                    response.errorCode = PluginErrorCodes.PAYMENT_ERROR;
 
                     PluginContext.Operations.AddErrorMessage(
                         $"JaltarioTips - ошибка оплаты. {e.Message}", "JaltarioTips");
@@ -782,8 +783,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     success = false,
                     description = $"CrmId: {crmId}. {ex.Message}",
-                    errorCode = "UNKNOWN_ERROR",
-                    data = new { errorCode = "UNKNOWN_ERROR" },
+                    errorCode = PluginErrorCodes.UNKNOWN_ERROR,
+                    data = new { errorCode = PluginErrorCodes.UNKNOWN_ERROR },
                     needAnswer = true
                 };
             }

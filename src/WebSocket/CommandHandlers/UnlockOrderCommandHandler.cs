@@ -1,4 +1,5 @@
 using Brarovo.Front.Api.Data.Orders;
+using Brarovo.Front.Api.MiriZo.Consts;
 using Brarovo.Front.Api.MiriZo.Logger;
 using Brarovo.Front.Api.MiriZo.Models;
 using Brarovo.Front.Api.MiriZo.Models.ReqResp;
@@ -38,8 +39,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     result.success = false;
                     result.description = $"CrmId: {crmId}. OrderId is not provided";
-                    result.data = new { errorCode = "INVALID_PAYLOAD_FORMAT" };
-                    result.errorCode = "INVALID_PAYLOAD_FORMAT";
+                    result.data = new { errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT };
+                    result.errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT;
                     return result;
                 }
 
@@ -47,8 +48,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     result.success = false;
                     result.description = $"CrmId: {crmId}. Invalid format orderId={orderId}. It must be Guid";
-                    result.data = new { errorCode = "INVALID_PAYLOAD_FORMAT" };
-                    result.errorCode = "INVALID_PAYLOAD_FORMAT";
+                    result.data = new { errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT };
+                    result.errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT;
                     return result;
                 }
 
@@ -57,8 +58,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     result.success = false;
                     result.description = $"CrmId: {crmId}. Order with id {orderGuid} not found";
-                    result.data = new { errorCode = "ORDER_NOT_FOUND" };
-                    result.errorCode = "ORDER_NOT_FOUND";
+                    result.data = new { errorCode = PluginErrorCodes.ORDER_NOT_FOUND };
+                    result.errorCode = PluginErrorCodes.ORDER_NOT_FOUND;
                     return result;
                 }
 
@@ -69,8 +70,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     result.success = false;
                     result.description = $"CrmId: {crmId}. Order already unlocked";
-                    result.data = new { errorCode = "ORDER_NOT_LOCKED" };
-                    result.errorCode = "ORDER_NOT_LOCKED";
+                    result.data = new { errorCode = PluginErrorCodes.ORDER_NOT_LOCKED };
+                    result.errorCode = PluginErrorCodes.ORDER_NOT_LOCKED;
                     return result;
                 }
 
@@ -89,8 +90,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     success = false,
                     description = $"CrmId: {crmId}. " + ex.Message,
-                    errorCode = "UNKNOWN_ERROR",
-                    data = new { errorCode = "UNKNOWN_ERROR" },
+                    errorCode = PluginErrorCodes.UNKNOWN_ERROR,
+                    data = new { errorCode = PluginErrorCodes.UNKNOWN_ERROR },
                     needAnswer = true
                 };
             }

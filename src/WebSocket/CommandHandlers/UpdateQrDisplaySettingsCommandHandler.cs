@@ -1,3 +1,4 @@
+using Brarovo.Front.Api.MiriZo.Consts;
 using Brarovo.Front.Api.MiriZo.Helpers;
 using Brarovo.Front.Api.MiriZo.Logger;
 using Brarovo.Front.Api.MiriZo.Models;
@@ -51,8 +52,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 {
                     success = false,
                     description = $"CrmId: {crmId}. " + ex.Message,
-                    errorCode = "ERR_QR_DISPLAY_UPDATE_FAILED",
-                    data = new { errorCode = "ERR_QR_DISPLAY_UPDATE_FAILED" },
+                    errorCode = PluginErrorCodes.ERR_QR_DISPLAY_UPDATE_FAILED,
+                    data = new { errorCode = PluginErrorCodes.ERR_QR_DISPLAY_UPDATE_FAILED },
                     needAnswer = true
                 };
             }
