@@ -1,8 +1,8 @@
 namespace Brarovo.Front.Api.MiriZo.WebSocket
 {
     /// <summary>
-    /// The defaults describe a successful reply that gets answered, so failures must override
-    /// description.
+    /// description defaults to "Success" and needAnswer to true, so failures must override
+    /// description; success defaults to false and must be set.
     /// </summary>
     public class CommandHandleResult
     {

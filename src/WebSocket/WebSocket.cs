@@ -10,14 +10,13 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Brarovo.Front.Api.MiriZo.Consts;
 using Brarovo.Front.Api.MiriZo.Extensions;
+using Brarovo.Front.Api.MiriZo.Helpers;
+using Brarovo.Front.Api.MiriZo.Http;
 using Brarovo.Front.Api.MiriZo.Logger;
 using Brarovo.Front.Api.MiriZo.Models.ReqResp;
 using Brarovo.Front.Api.MiriZo.Properties;
 using Brarovo.Front.Api.MiriZo.Setting;
 using Brarovo.Front.Api.MiriZo.Troubles;
-using Brarovo.Front.Api.MiriZo.WebSocket;
-using Uri = System.Uri;
-using UrlHelper = Brarovo.Front.Api.MiriZo.Http.UrlHelper;
 
 namespace Brarovo.Front.Api.MiriZo.WebSocket
 {
@@ -54,8 +53,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket
             }
         }
 
-        private readonly Brarovo.Front.Api.MiriZo.Setting.SettingsManager settingsManager;
-        private readonly Brarovo.Front.Api.MiriZo.Troubles.TroubleManager troubleManager;
+        private readonly SettingsManager settingsManager;
+        private readonly TroubleManager troubleManager;
         /// <summary>
         /// These statics are refilled on every InitSocketAsync and go into the connect URL and the
         /// service token.
@@ -92,7 +91,7 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket
         private int initSocketInProgress;
         private bool connectionClosing;
 
-        public Websocket(Brarovo.Front.Api.MiriZo.Setting.SettingsManager settingsManager, Brarovo.Front.Api.MiriZo.Troubles.TroubleManager troubleManager,
+        public Websocket(SettingsManager settingsManager, TroubleManager troubleManager,
             CommandHandlerFactory commandHandlerFactory)
         {
             _logger.Info("Start socket");
@@ -127,7 +126,7 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket
                 TerminalId = PluginContext.Operations.GetHostTerminalsGroup().Id.ToString();
                 LicenseId = PluginContext.Operations.GetHostRestaurant().IikoUid;
                 // The token is rebuilt on each connect from the IDs just read.
-                serviceToken = Http.PaymentServiceTokenGenerator.GenerateToken(OrganizationId, TerminalId, CrmId);
+                serviceToken = PaymentServiceTokenGenerator.GenerateToken(OrganizationId, TerminalId, CrmId);
 
                 // Checking connectionClosing under the same lock CloseConnection uses means no new
                 // socket is built once a close has begun.
@@ -307,7 +306,7 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket
                 {
                     // Every pass waits 1 s, including one that returns, so frames are read at most
                     // about once a second.
-                    await Task.Delay(1000);
+                    await Task.Delay(TimeConvertConsts.SEC_TO_MS);
                 }
             }
         }
@@ -440,7 +439,7 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket
         {
             await WithCallbackSemaphoreLockAsync(async () =>
             {
-                if ((DateTime.Now - lastSendTime).TotalSeconds <= Brarovo.Front.Api.MiriZo.Properties.Settings.Default.timeout)
+                if ((DateTime.Now - lastSendTime).TotalSeconds <= Settings.Default.timeout)
                 {
                     await SendCallback(lastSentData);
                     lastSendTime = DateTime.MinValue;

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Remoting;
 using System.Threading.Tasks;
 using Brarovo.Front.Api.MiriZo.Logger;
 using Brarovo.Front.Api.MiriZo.Models.ReqResp;
@@ -25,7 +26,7 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
             {
                 return action(operationService);
             }
-            catch (System.Runtime.Remoting.RemotingException ex)
+            catch (RemotingException ex)
             {
                 _logger.Warn($"Remoting error for order: {orderId}", ex);
                 return action(PluginContext.Operations);
@@ -41,7 +42,7 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
             {
                 action(operationService);
             }
-            catch (System.Runtime.Remoting.RemotingException ex)
+            catch (RemotingException ex)
             {
                 _logger.Warn($"Remoting error for order: {orderId}", ex);
                 action(PluginContext.Operations);

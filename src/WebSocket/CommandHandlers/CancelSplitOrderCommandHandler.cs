@@ -45,8 +45,8 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 
                 // request.data is read without a null check; an exception here becomes
                 // UNKNOWN_ERROR.
-                string guid = request.data.GetValue("childOrderId")?.ToString();
-                if (string.IsNullOrEmpty(guid))
+                string childOrderIdString = request.data.GetValue("childOrderId")?.ToString();
+                if (string.IsNullOrEmpty(childOrderIdString))
                 {
                      command_handle_result.success = false;
                      command_handle_result.description = $"CrmId: {crmId}. cchildOrderId not provided";
@@ -55,10 +55,10 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                      return command_handle_result;
                 }
 
-                if (!Guid.TryParse(guid, out var child_order_id))
+                if (!Guid.TryParse(childOrderIdString, out var child_order_id))
                 {
                      command_handle_result.success = false;
-                     command_handle_result.description = $"CrmId: {crmId}. Invalid format for childOrderId={guid}. It must be a Guid";
+                     command_handle_result.description = $"CrmId: {crmId}. Invalid format for childOrderId={childOrderIdString}. It must be a Guid";
                      command_handle_result.data =new {errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT};
                      command_handle_result.errorCode = PluginErrorCodes.INVALID_PAYLOAD_FORMAT;
                      return command_handle_result;
@@ -141,9 +141,9 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 command_handle_result.data = OrderConverter.ConvertToOrder(parent_order);
                 return command_handle_result;
             }
-            catch (EntityAlreadyInUseException e)
+            catch (EntityAlreadyInUseException)
             {
-                _logger.Error("Order was blocked", e: null);
+                _logger.Error("Order was blocked");
                 command_handle_result.success = false;
                 command_handle_result.description = $"CrmId: {crmId}. Order was blocked";
                 command_handle_result.data =new {errorCode = PluginErrorCodes.ORDER_BLOCKED};

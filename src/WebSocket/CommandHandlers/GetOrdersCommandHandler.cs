@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.MiriZo.Consts;
 using Brarovo.Front.Api.MiriZo.Logger;
 using Brarovo.Front.Api.MiriZo.Models.ReqResp;
@@ -62,9 +63,9 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                 var iikoOrders = PluginContext.Operations
                     .GetOrders(false)
                     .Where(x =>
-                        x.Status == Api.Data.Orders.OrderStatus.New
-                        || x.Status == Api.Data.Orders.OrderStatus.Bill
-                        || (withClosed && x.Status != Api.Data.Orders.OrderStatus.Deleted)
+                        x.Status == OrderStatus.New
+                        || x.Status == OrderStatus.Bill
+                        || (withClosed && x.Status != OrderStatus.Deleted)
                     )
                     .Where(x => x.Tables.Any(y => y.Id == tableId))
                     .ToList();
@@ -79,9 +80,9 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
                         orderId = x.Id,
                         orderParentId = PluginContext.Operations.TryGetOrderExternalDataByKey(x, "parent"),
                         waiterId = x.Waiter?.Id.ToString(),
-                        isFinished = x.Status == Api.Data.Orders.OrderStatus.Closed,
-                        sum = (int)(x.ResultSum * (decimal)100),
-                        unPaid = (int)((x.ResultSum - x.ProcessedPaymentsSum) * (decimal)100),
+                        isFinished = x.Status == OrderStatus.Closed,
+                        sum = (int)(x.ResultSum * 100),
+                        unPaid = (int)((x.ResultSum - x.ProcessedPaymentsSum) * 100),
                         openTime = x.OpenTime.ToString("yyyy-MM-ddTHH:mm:ss"),
                         isReserve = x.ReserveId.HasValue,
                         duration = x.ReserveId.HasValue ? PluginContext.Operations.GetReserveById(x.ReserveId.Value)?.Duration : TimeSpan.Zero,

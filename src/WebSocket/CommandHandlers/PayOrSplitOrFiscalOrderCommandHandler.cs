@@ -55,9 +55,9 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
 
                 var response = new CommandHandleResult {success = true};
 
-                // request.data must be a JToken. Any other value, or a failed conversion, ends in
-                // the outer catch as UNKNOWN_ERROR.
-                var payment_request = ((JToken)request.data).ToObject<PaymentRequest>();
+                // A null request.data, or a failed conversion, ends in the outer catch as
+                // UNKNOWN_ERROR.
+                var payment_request = request.data.ToObject<PaymentRequest>();
                 if (payment_request == null)
                 {
                     response.success = false;

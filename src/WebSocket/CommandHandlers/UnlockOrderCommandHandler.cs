@@ -31,8 +31,7 @@ namespace Brarovo.Front.Api.MiriZo.WebSocket.CommandHandlers
 
             try
             {
-                var orderIdStr = request.data.GetValue("orderId");
-                var orderId = orderIdStr?.ToString();
+                var orderId = request.data.GetValue("orderId")?.ToString();
                 // Checks run in a fixed order: missing id, then non-Guid id, then unknown order,
                 // then no session. The first check that fails decides the error code.
                 if (String.IsNullOrEmpty(orderId))
