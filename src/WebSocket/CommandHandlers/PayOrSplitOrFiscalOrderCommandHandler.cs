@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Payments;
